@@ -1,6 +1,6 @@
 using EvriNor.ConfigProvider;
-using EvriNor.ConfigProvider.ConfigMain;
-using EvriNor.ConfigProvider.DataTypes;
+using static EvriNor.ConfigProvider.ConfigMain;
+using static EvriNor.ConfigProvider.DataTypes;
 using System.Data;
 using System.Net.NetworkInformation;
 using System.Reflection;

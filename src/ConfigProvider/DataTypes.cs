@@ -1,4 +1,3 @@
-using EvriNor.Config;
 using System;
 using System.Collections.Generic;
 using System.IO;

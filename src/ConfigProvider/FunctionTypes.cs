@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using static EvriNor.ConfigProvider.DataTypes;
 using static EvriNor.ConfigProvider.FunctionTypes;
+using Channel_Names_0001 = EvriNor.ConfigProvider.DataTypes.Channel_Names_0001;
 
 namespace EvriNor.ConfigProvider
 {

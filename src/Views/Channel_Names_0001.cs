@@ -1,4 +1,4 @@
-using EvriNor.ConfigProvider.DataTypes;
+using static EvriNor.ConfigProvider.DataTypes;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -83,7 +83,7 @@ namespace EvriNor.Views
 
                 // Empty segments are dropped and each segment is trimmed, so "Pump..Main" and
                 // "Pump. Main" both become folder "Pump" with channel "Main".
-                var cleaned = full.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                var cleaned = full.Split('.').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
 
                 TreeNodeCollection currentNodes = treeView1.Nodes;
 

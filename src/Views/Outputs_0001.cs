@@ -1,5 +1,5 @@
 using EvriNor.ConfigProvider;
-using EvriNor.ConfigProvider.DataTypes;
+using static EvriNor.ConfigProvider.DataTypes;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -50,9 +50,9 @@ namespace EvriNor.Views
             if (e.ColumnIndex == 4)
             {
                 float val;
-                // A dot is turned into a comma before parsing with the current culture, so "1.5"
-                // and "1,5" read the same where the comma is the decimal separator.
-                if (float.TryParse(Convert.ToString(dataGridView1.Rows[e.RowIndex].Cells[4].Value).Replace('.', ','), out val))
+                // A comma is turned into a dot before parsing with the invariant culture, so "1.5"
+                // and "1,5" read the same whatever the current culture.
+                if (float.TryParse(Convert.ToString(dataGridView1.Rows[e.RowIndex].Cells[4].Value).Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val))
                 {
                     outVar.LowThreshold = val;
                 }
@@ -68,7 +68,7 @@ namespace EvriNor.Views
             if (e.ColumnIndex == 5)
             {
                 float val;
-                if (float.TryParse(Convert.ToString(dataGridView1.Rows[e.RowIndex].Cells[5].Value).Replace('.', ','), out val))
+                if (float.TryParse(Convert.ToString(dataGridView1.Rows[e.RowIndex].Cells[5].Value).Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val))
                 {
                     outVar.HighThreshold = val;
                 }
@@ -142,7 +142,7 @@ namespace EvriNor.Views
                     dataGridView1.Rows[index].Cells[5].ReadOnly = true;
                 }
 
-                ((DataGridViewButtonCell)dataGridView1.Rows[index].Cells[6]).Value = Channel_Names_0001.getChannelName(outVar.Channel);
+                ((DataGridViewButtonCell)dataGridView1.Rows[index].Cells[6]).Value = DataTypes.Channel_Names_0001.getChannelName(outVar.Channel);
 
             }
 
@@ -202,8 +202,8 @@ namespace EvriNor.Views
 
             if (e.ColumnIndex == 6)
             {
-                outVar.Channel = Channel_Names_0001.selectChannel(outVar.Channel, false);
-                ((DataGridViewButtonCell)dataGridView1.Rows[e.RowIndex].Cells[6]).Value = Channel_Names_0001.getChannelName(outVar.Channel);
+                outVar.Channel = DataTypes.Channel_Names_0001.selectChannel(outVar.Channel, false);
+                ((DataGridViewButtonCell)dataGridView1.Rows[e.RowIndex].Cells[6]).Value = DataTypes.Channel_Names_0001.getChannelName(outVar.Channel);
             }
 
             // The whole grid is rebuilt so the greyed and read-only cells match the new state.

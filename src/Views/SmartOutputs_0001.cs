@@ -1,4 +1,4 @@
-using EvriNor.ConfigProvider.DataTypes;
+using static EvriNor.ConfigProvider.DataTypes;
 using System.Windows.Forms;
 using System;
 
@@ -32,9 +32,9 @@ namespace EvriNor.Views
             }
             if (e.ColumnIndex == 4)
             {
-                // A typed dot becomes a comma before parsing, so "2.5" and "2,5" are read the same
-                // way under the current culture's parsing rules.
-                if (float.TryParse(((string)dataGridView1.Rows[e.RowIndex].Cells[4].Value).Replace('.', ','), out var myval))
+                // A typed comma becomes a dot before parsing with the invariant culture, so "2.5"
+                // and "2,5" are read the same way whatever the current culture.
+                if (float.TryParse(((string)dataGridView1.Rows[e.RowIndex].Cells[4].Value).Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var myval))
                 {
                     output.LowThreshold = myval;
                 }
@@ -48,7 +48,7 @@ namespace EvriNor.Views
             }
             if (e.ColumnIndex == 5)
             {
-                if (float.TryParse(((string)dataGridView1.Rows[e.RowIndex].Cells[5].Value).Replace('.', ','), out var myval))
+                if (float.TryParse(((string)dataGridView1.Rows[e.RowIndex].Cells[5].Value).Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var myval))
                 {
                     output.HighThreshold = myval;
                 }
@@ -178,11 +178,11 @@ namespace EvriNor.Views
                     dataGridView1.Rows[n].Cells[5].Style.BackColor = Color.LightGray;
                     dataGridView1.Rows[n].Cells[5].ReadOnly = true;
                 }
-                ((DataGridViewButtonCell)dataGridView1.Rows[n].Cells[6]).Value = Channel_Names_0001.getChannelName(output.Channel);
+                ((DataGridViewButtonCell)dataGridView1.Rows[n].Cells[6]).Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.Channel);
                 dataGridView1.Rows[n].Cells[7].Value = output.SetCurrent.ToString();
                 dataGridView1.Rows[n].Cells[8].Value = output.Retrys.ToString();
-                ((DataGridViewButtonCell)dataGridView1.Rows[n].Cells[9]).Value = Channel_Names_0001.getChannelName(output.CurrentChannel);
-                ((DataGridViewButtonCell)dataGridView1.Rows[n].Cells[10]).Value = Channel_Names_0001.getChannelName(output.StateChannel);
+                ((DataGridViewButtonCell)dataGridView1.Rows[n].Cells[9]).Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.CurrentChannel);
+                ((DataGridViewButtonCell)dataGridView1.Rows[n].Cells[10]).Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.StateChannel);
             }
         }
 
@@ -243,20 +243,20 @@ namespace EvriNor.Views
             {
                 // selectChannel receives the current channel and returns the one to store. The
                 // button text is then refreshed from the returned value.
-                output.Channel = Channel_Names_0001.selectChannel(output.Channel, false);
-                ((DataGridViewButtonCell)dataGridView1.Rows[e.RowIndex].Cells[6]).Value = Channel_Names_0001.getChannelName(output.Channel);
+                output.Channel = ConfigProvider.DataTypes.Channel_Names_0001.selectChannel(output.Channel, false);
+                ((DataGridViewButtonCell)dataGridView1.Rows[e.RowIndex].Cells[6]).Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.Channel);
             }
             if (e.ColumnIndex == 9)
             {
                 // The current and state channels pass true to selectChannel, while the main
                 // channel passes false.
-                output.CurrentChannel = Channel_Names_0001.selectChannel(output.CurrentChannel, true);
-                ((DataGridViewButtonCell)dataGridView1.Rows[e.RowIndex].Cells[9]).Value = Channel_Names_0001.getChannelName(output.CurrentChannel);
+                output.CurrentChannel = ConfigProvider.DataTypes.Channel_Names_0001.selectChannel(output.CurrentChannel, true);
+                ((DataGridViewButtonCell)dataGridView1.Rows[e.RowIndex].Cells[9]).Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.CurrentChannel);
             }
             if (e.ColumnIndex == 10)
             {
-                output.StateChannel = Channel_Names_0001.selectChannel(output.StateChannel, true);
-                ((DataGridViewButtonCell)dataGridView1.Rows[e.RowIndex].Cells[10]).Value = Channel_Names_0001.getChannelName(output.StateChannel);
+                output.StateChannel = ConfigProvider.DataTypes.Channel_Names_0001.selectChannel(output.StateChannel, true);
+                ((DataGridViewButtonCell)dataGridView1.Rows[e.RowIndex].Cells[10]).Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.StateChannel);
             }
 
             // The grid is rebuilt from the config after every click, so read-only and greyed cells

@@ -1,6 +1,6 @@
 using System;
 
-using EvriNor.ConfigProvider.FunctionTypes;
+using static EvriNor.ConfigProvider.FunctionTypes;
 
 namespace EvriNor.ConfigProvider.Devices
 {
