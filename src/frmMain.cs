@@ -15,7 +15,8 @@ namespace EvriNor
         public frmMain()
         {
             InitializeComponent();
-            addTab(new Device_s());
+            // The first tab is added once the window is shown, so its start page gets shown too.
+            Shown += (s, e) => addTab(new Device_s());
         }
 
         private DeviceTab selectedTab()
@@ -154,7 +155,14 @@ namespace EvriNor
             DeviceTab tab = selectedTab();
             if (tab == null || !confirmClose(tab)) return;
             tab.getDevice().connection?.disconnect();
-            tabControl.TabPages.Remove(tabControl.SelectedTab);
+            TabPage page = tabControl.SelectedTab;
+            // An empty tab with the start page takes the place of the last one (Mono also fails
+            // when a TabControl loses its last page).
+            if (tabControl.TabPages.Count == 1)
+            {
+                addTab(new Device_s());
+            }
+            tabControl.TabPages.Remove(page);
             selectDevice();
         }
 
@@ -179,6 +187,34 @@ namespace EvriNor
             }
         }
 
+        private void help_Click(object sender, EventArgs e)
+        {
+            Stream stream = typeof(Program).Assembly.GetManifestResourceStream(Program.helpFile);
+            if (stream == null)
+            {
+                MessageBox.Show("There is no help for this page.", "Help", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            RichTextBox text = new RichTextBox() { ReadOnly = true, Dock = DockStyle.Fill };
+            text.LoadFile(stream, RichTextBoxStreamType.RichText);
+            Form help = new Form() { Text = "Help", ClientSize = new Size(600, 400), StartPosition = FormStartPosition.CenterParent };
+            help.Controls.Add(text);
+            help.Show(this);
+        }
+
+        /// <summary>
+        /// Mono runs no menu shortcut keys, so F1 is caught here.
+        /// </summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (keyData == Keys.F1)
+            {
+                help_Click(this, EventArgs.Empty);
+                return true;
+            }
+            return base.ProcessCmdKey(ref msg, keyData);
+        }
+
         private void InitializeComponent()
         {
             menuStrip = new MenuStrip();
@@ -192,13 +228,16 @@ namespace EvriNor
                 menuNew.DropDownItems.Add(name, null, newConfig_Click);
             }
             menuFile.DropDownItems.Add(menuNew);
-            menuFile.DropDownItems.Add(new ToolStripMenuItem("&Open...", null, open_Click, Keys.Control | Keys.O));
-            menuFile.DropDownItems.Add(new ToolStripMenuItem("&Save", null, (s, e) => save(false), Keys.Control | Keys.S));
+            menuFile.DropDownItems.Add(new ToolStripMenuItem("&Open...", null, open_Click));
+            menuFile.DropDownItems.Add(new ToolStripMenuItem("&Save", null, (s, e) => save(false)));
             menuFile.DropDownItems.Add(new ToolStripMenuItem("Save &as...", null, (s, e) => save(true)));
             menuFile.DropDownItems.Add(new ToolStripMenuItem("Set &password...", null, setPassword_Click));
-            menuFile.DropDownItems.Add(new ToolStripMenuItem("&Close tab", null, closeTab_Click, Keys.Control | Keys.W));
+            menuFile.DropDownItems.Add(new ToolStripMenuItem("&Close tab", null, closeTab_Click));
             menuFile.DropDownItems.Add(new ToolStripMenuItem("E&xit", null, (s, e) => Close()));
             menuStrip.Items.Add(menuFile);
+            ToolStripMenuItem menuHelp = new ToolStripMenuItem("&Help");
+            menuHelp.DropDownItems.Add(new ToolStripMenuItem("&Help for this page", null, help_Click) { ShortcutKeyDisplayString = "F1" });
+            menuStrip.Items.Add(menuHelp);
 
             tabControl.Dock = DockStyle.Fill;
             tabControl.SelectedIndexChanged += (s, e) => selectDevice();
