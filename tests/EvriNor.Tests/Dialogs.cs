@@ -1,3 +1,6 @@
+// Every test class sets the shared Program.activeConfig, so the classes must not run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EvriNor.Tests
 {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Reflection;
 using static EvriNor.ConfigProvider.DataTypes;
 
 // Every test class sets the static Program.activeConfig, so classes must not run side by side.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace EvriNor.Tests
 {

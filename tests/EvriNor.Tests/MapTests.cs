@@ -3,14 +3,6 @@ using System.Reflection;
 
 namespace EvriNor.Tests
 {
-    /// <summary>
-    /// The views read the static Program.activeConfig, so these tests run apart from the
-    /// other classes, which xunit otherwise runs in parallel.
-    /// </summary>
-    [CollectionDefinition("MapTests", DisableParallelization = true)]
-    public class MapTestsCollection { }
-
-    [Collection("MapTests")]
     public class MapTests
     {
         private static DataGridView grid(Form form, string name)
