@@ -61,7 +61,7 @@ namespace EvriNor.Views
                     MessageBox.Show("Invalid number format", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     // A failed parse puts the stored value back, so the cell never shows a number
                     // the config does not hold.
-                    dataGridView1.Rows[e.RowIndex].Cells[4].Value = outVar.LowThreshold;
+                    dataGridView1.Rows[e.RowIndex].Cells[4].Value = outVar.LowThreshold.ToString();
                 }
 
             }
@@ -75,7 +75,7 @@ namespace EvriNor.Views
                 else
                 {
                     MessageBox.Show("Invalid number format", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    dataGridView1.Rows[e.RowIndex].Cells[5].Value = outVar.HighThreshold;
+                    dataGridView1.Rows[e.RowIndex].Cells[5].Value = outVar.HighThreshold.ToString();
                 }
 
             }
@@ -131,8 +131,8 @@ namespace EvriNor.Views
                 // The thresholds can only be edited while digitizing is on (Convert > 0).
                 if (outVar.Convert > 0)
                 {
-                    ((DataGridViewTextBoxCell)dataGridView1.Rows[index].Cells[4]).Value = outVar.LowThreshold;
-                    ((DataGridViewTextBoxCell)dataGridView1.Rows[index].Cells[5]).Value = outVar.HighThreshold;
+                    ((DataGridViewTextBoxCell)dataGridView1.Rows[index].Cells[4]).Value = outVar.LowThreshold.ToString();
+                    ((DataGridViewTextBoxCell)dataGridView1.Rows[index].Cells[5]).Value = outVar.HighThreshold.ToString();
                 }
                 else
                 {

@@ -43,7 +43,7 @@ namespace EvriNor.Views
                     MessageBox.Show("Invalid number format", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     // On a parse failure, the stored threshold is written back into the cell, so
                     // the grid never shows a value the config does not hold.
-                    dataGridView1.Rows[e.RowIndex].Cells[4].Value = output.LowThreshold;
+                    dataGridView1.Rows[e.RowIndex].Cells[4].Value = output.LowThreshold.ToString();
                 }
             }
             if (e.ColumnIndex == 5)
@@ -55,7 +55,7 @@ namespace EvriNor.Views
                 else
                 {
                     MessageBox.Show("Invalid number format", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    dataGridView1.Rows[e.RowIndex].Cells[5].Value = output.HighThreshold;
+                    dataGridView1.Rows[e.RowIndex].Cells[5].Value = output.HighThreshold.ToString();
                 }
 
             }
@@ -66,7 +66,7 @@ namespace EvriNor.Views
                     if (myval < 1)
                     {
                         MessageBox.Show("Current must be > 0", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        dataGridView1.Rows[e.RowIndex].Cells[7].Value = output.SetCurrent;
+                        dataGridView1.Rows[e.RowIndex].Cells[7].Value = output.SetCurrent.ToString();
                         // Return without storing, so the config keeps its previous SetCurrent.
                         return;
                     }
@@ -75,7 +75,7 @@ namespace EvriNor.Views
                     if (myval > output.MaxCurrent)
                     {
                         MessageBox.Show("Current must be < " + output.MaxCurrent, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        dataGridView1.Rows[e.RowIndex].Cells[7].Value = output.SetCurrent;
+                        dataGridView1.Rows[e.RowIndex].Cells[7].Value = output.SetCurrent.ToString();
                         return;
                     }
                     output.SetCurrent = myval;
@@ -83,7 +83,7 @@ namespace EvriNor.Views
                 else
                 {
                     MessageBox.Show("Invalid number format", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    dataGridView1.Rows[e.RowIndex].Cells[7].Value = output.SetCurrent;
+                    dataGridView1.Rows[e.RowIndex].Cells[7].Value = output.SetCurrent.ToString();
                 }
 
             }
@@ -94,13 +94,13 @@ namespace EvriNor.Views
                     if (myval < 0)
                     {
                         MessageBox.Show("Current must be > 0", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        dataGridView1.Rows[e.RowIndex].Cells[8].Value = output.Retrys;
+                        dataGridView1.Rows[e.RowIndex].Cells[8].Value = output.Retrys.ToString();
                         return;
                     }
                     if (myval > 20)
                     {
                         MessageBox.Show("Current must be < 20", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        dataGridView1.Rows[e.RowIndex].Cells[8].Value = output.Retrys;
+                        dataGridView1.Rows[e.RowIndex].Cells[8].Value = output.Retrys.ToString();
                         return;
                     }
                     // The range check above limits myval to 0..20, so the byte cast cannot
@@ -110,7 +110,7 @@ namespace EvriNor.Views
                 else
                 {
                     MessageBox.Show("Invalid number format", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    dataGridView1.Rows[e.RowIndex].Cells[8].Value = output.Retrys;
+                    dataGridView1.Rows[e.RowIndex].Cells[8].Value = output.Retrys.ToString();
                 }
 
             }
@@ -166,8 +166,8 @@ namespace EvriNor.Views
                 // the cells stay empty and read-only.
                 if (output.Convert > 0)
                 {
-                    ((DataGridViewTextBoxCell)dataGridView1.Rows[n].Cells[4]).Value = output.LowThreshold;
-                    ((DataGridViewTextBoxCell)dataGridView1.Rows[n].Cells[5]).Value = output.HighThreshold;
+                    ((DataGridViewTextBoxCell)dataGridView1.Rows[n].Cells[4]).Value = output.LowThreshold.ToString();
+                    ((DataGridViewTextBoxCell)dataGridView1.Rows[n].Cells[5]).Value = output.HighThreshold.ToString();
                 }
                 else
                 {
