@@ -31,6 +31,7 @@ namespace EvriNor.Views
             refreshSettings();
             // The handler is attached after the first fill, so filling the grid does not fire it.
             dataGridView1.CellEndEdit += DataGridView1_CellEndEdit;
+            dataGridView1.EditingControlShowing += DataGridView1_EditingControlShowing;
             shaper = new Shaper(this, dataGridView1);
         }
 
@@ -68,7 +69,9 @@ namespace EvriNor.Views
         }
 
         /// <summary>
-        /// Writes the stored value of the row's setting into its value cell.
+        /// Writes the stored value of the row's setting into its value cell. Numbers are written as
+        /// text, so Mono's grid hands any typed text to the CellEndEdit check instead of holding
+        /// the cell in edit mode when it cannot parse it as the value's own type.
         /// </summary>
         private void showValue(DataGridViewRow row)
         {
@@ -77,10 +80,10 @@ namespace EvriNor.Views
             switch (setting.Type)
             {
                 case GeneralPurposeSettingsType.Integer:
-                    row.Cells[1].Value = setting.ValueInt;
+                    row.Cells[1].Value = setting.ValueInt.ToString();
                     break;
                 case GeneralPurposeSettingsType.Float:
-                    row.Cells[1].Value = setting.ValueFloat;
+                    row.Cells[1].Value = setting.ValueFloat.ToString();
                     break;
                 case GeneralPurposeSettingsType.String:
                     row.Cells[1].Value = setting.ValueString;
@@ -93,6 +96,25 @@ namespace EvriNor.Views
                     }
                     break;
             }
+        }
+
+        /// <summary>
+        /// A choice picked in a combo is stored at once: Mono's grid keeps the combo in edit mode
+        /// until the cell is left, and a file saved before that would miss the choice.
+        /// </summary>
+        private void DataGridView1_EditingControlShowing(object? sender, DataGridViewEditingControlShowingEventArgs e)
+        {
+            if (e.Control is ComboBox combo)
+            {
+                // The grid reuses its editing control, so the handler is attached only once.
+                combo.SelectionChangeCommitted -= Combo_SelectionChangeCommitted;
+                combo.SelectionChangeCommitted += Combo_SelectionChangeCommitted;
+            }
+        }
+
+        private void Combo_SelectionChangeCommitted(object? sender, EventArgs e)
+        {
+            ((GeneralPurposeSettings_0001)dataGridView1.CurrentRow.Tag).ValueInt = (uint)((ComboBox)sender).SelectedIndex;
         }
 
         private void DataGridView1_CellEndEdit(object? sender, DataGridViewCellEventArgs e)

@@ -48,7 +48,7 @@ namespace EvriNor.Views
                 else
                 {
                     MessageBox.Show("Invalid number format", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    dataGridView1.Rows[e.RowIndex].Cells[3].Value = inVar.LowThreshold;
+                    dataGridView1.Rows[e.RowIndex].Cells[3].Value = inVar.LowThreshold.ToString();
                 }
             }
             if (e.ColumnIndex == 4)
@@ -61,7 +61,7 @@ namespace EvriNor.Views
                 else
                 {
                     MessageBox.Show("Invalid number format", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    dataGridView1.Rows[e.RowIndex].Cells[4].Value = inVar.HighThreshold;
+                    dataGridView1.Rows[e.RowIndex].Cells[4].Value = inVar.HighThreshold.ToString();
                 }
             }
         }
@@ -109,11 +109,13 @@ namespace EvriNor.Views
                     dataGridView1.Rows[index].Cells[2].Value = (inVar.Invert == 1);
                 }
 
-                // The thresholds can only be edited while digitizing is on (Convert > 0).
+                // The thresholds can only be edited while digitizing is on (Convert > 0). They are
+                // shown as text: Mono's grid parses an edit to the type of the cell's value, and a
+                // text it cannot read as a float (such as "1,5") then keeps the cell in edit mode.
                 if (inVar.Convert > 0)
                 {
-                    dataGridView1.Rows[index].Cells[3].Value = inVar.LowThreshold;
-                    dataGridView1.Rows[index].Cells[4].Value = inVar.HighThreshold;
+                    dataGridView1.Rows[index].Cells[3].Value = inVar.LowThreshold.ToString();
+                    dataGridView1.Rows[index].Cells[4].Value = inVar.HighThreshold.ToString();
                 }
                 else
                 {

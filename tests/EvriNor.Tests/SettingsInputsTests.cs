@@ -52,7 +52,7 @@ namespace EvriNor.Tests
             type(form, 1, 1, "20000");
             type(form, 1, 1, "3x");
             Assert.Equal(300u, settings[1].ValueInt);
-            Assert.Equal(300u, grid(form).Rows[1].Cells[1].Value);
+            Assert.Equal("300", grid(form).Rows[1].Cells[1].Value);
             Assert.Equal(new[] { "Error: Value must be between 10 and 5000", "Error: Invalid number format" }, d.Shown);
         }
 
@@ -66,7 +66,7 @@ namespace EvriNor.Tests
             type(form, 1, 1, "2,5");
             type(form, 1, 1, "30");
             Assert.Equal(2.5f, settings[3].ValueFloat);
-            Assert.Equal(2.5f, grid(form).Rows[1].Cells[1].Value);
+            Assert.Equal("2.5", grid(form).Rows[1].Cells[1].Value);
 
             type(form, 2, 1, "abcdefghij");
             type(form, 2, 1, "abcdefghijk");
