@@ -1,4 +1,7 @@
 using EvriNor.ConfigProvider;
+using EvriNor.DeviceConnection;
+using EvriNor.DeviceProtocol;
+using EvriNor.Views;
 
 namespace EvriNor
 {
@@ -9,6 +12,7 @@ namespace EvriNor
     {
         private MenuStrip menuStrip;
         private ToolStripMenuItem menuFile;
+        private ToolStripMenuItem menuDevice;
         private TabControl tabControl;
         private System.Windows.Forms.Timer refreshTimer;
 
@@ -171,6 +175,116 @@ namespace EvriNor
             }
         }
 
+        private void connect_Click(object sender, EventArgs e)
+        {
+            using ConnectDevice dialog = new ConnectDevice();
+            if (dialog.ShowDialog(this) != DialogResult.OK) return;
+            attach(dialog.Selected);
+        }
+
+        /// <summary>
+        /// Connects to a device found by the scan and gives it to the selected tab (a new one when
+        /// none is open).
+        /// </summary>
+        private void attach(Connection conn)
+        {
+            if (!conn.connect())
+            {
+                MessageBox.Show("Can't connect to " + conn + ".", "Connect", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+            Protocol protocol = Protocol.getProtocol(conn.ProtocolVersion, conn);
+            if (protocol == null)
+            {
+                conn.disconnect();
+                MessageBox.Show("The device's protocol version " + conn.ProtocolVersion + " is not supported.", "Connect", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
+            DeviceTab tab = selectedTab() ?? addTab(new Device_s());
+            Device_s device = tab.getDevice();
+            device.connection?.disconnect();
+            device.connection = conn;
+            device.protocol = protocol;
+            selectDevice();
+            tab.RefreshTab(true);
+            // UInt32.MaxValue: the device holds no configuration or did not report its checksum.
+            if (device.localConfig != null && conn.ConfigCRC != UInt32.MaxValue && conn.ConfigCRC != device.localConfig.getChecksumm()
+                && MessageBox.Show("The device holds another configuration than this tab. Read the device's configuration?", "Connect", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+            {
+                readConfig_Click(this, EventArgs.Empty);
+            }
+        }
+
+        private void disconnect_Click(object sender, EventArgs e)
+        {
+            Device_s device = selectedDevice();
+            device.connection.disconnect();
+            device.connection = null;
+            device.protocol = null;
+            selectDevice();
+            selectedTab().RefreshTab(true);
+        }
+
+        /// <summary>
+        /// Runs a Protocol exchange with a formProgress shown; a failure shows Protocol's text.
+        /// </summary>
+        private async Task<bool> deviceJob(string title, Func<formProgress, Task<(bool, string)>> job)
+        {
+            formProgress progress = new formProgress();
+            Enabled = false;
+            progress.Show(this);
+            (bool success, string errorText) result = await job(progress);
+            progress.Close();
+            Enabled = true;
+            if (!result.success)
+            {
+                MessageBox.Show(result.errorText, title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            return result.success;
+        }
+
+        private async void readConfig_Click(object sender, EventArgs e)
+        {
+            DeviceTab tab = selectedTab();
+            Device_s device = tab.getDevice();
+            ConfigMain config = null;
+            if (!await deviceJob("Read configuration", async progress =>
+            {
+                var result = await device.protocol.readConfig(device.connection.DeviceMac, progress, device.localConfig);
+                config = result.Item3;
+                return (result.Item1, result.Item2);
+            })) return;
+            device.localConfig = config;
+            device.lastPassword = "";
+            device.setSaved();
+            selectDevice();
+            tab.RefreshTab();
+        }
+
+        private async void writeConfig_Click(object sender, EventArgs e)
+        {
+            DeviceTab tab = selectedTab();
+            Device_s device = tab.getDevice();
+            if (!await deviceJob("Write configuration", progress => device.protocol.writeConfig(device.localConfig, device.connection.DeviceMac, progress))) return;
+            device.setSaved();
+            tab.RefreshTab(true);
+        }
+
+        /// <summary>
+        /// Offers only what the selected tab's connection and configuration allow.
+        /// </summary>
+        private void menuDevice_DropDownOpening(object sender, EventArgs e)
+        {
+            Device_s device = selectedDevice();
+            bool connected = device?.protocol != null;
+            foreach (ToolStripItem item in menuDevice.DropDownItems)
+            {
+                item.Enabled = connected;
+            }
+            menuDevice.DropDownItems[0].Enabled = true;
+            menuDevice.DropDownItems[3].Enabled = connected && device.localConfig != null;
+        }
+
         private void refreshTimer_Tick(object sender, EventArgs e)
         {
             foreach (TabPage page in tabControl.TabPages)
@@ -199,6 +313,14 @@ namespace EvriNor
             menuFile.DropDownItems.Add(new ToolStripMenuItem("&Close tab", null, closeTab_Click, Keys.Control | Keys.W));
             menuFile.DropDownItems.Add(new ToolStripMenuItem("E&xit", null, (s, e) => Close()));
             menuStrip.Items.Add(menuFile);
+
+            menuDevice = new ToolStripMenuItem("&Device");
+            menuDevice.DropDownItems.Add(new ToolStripMenuItem("&Connect...", null, connect_Click));
+            menuDevice.DropDownItems.Add(new ToolStripMenuItem("&Disconnect", null, disconnect_Click));
+            menuDevice.DropDownItems.Add(new ToolStripMenuItem("&Read configuration", null, readConfig_Click));
+            menuDevice.DropDownItems.Add(new ToolStripMenuItem("&Write configuration", null, writeConfig_Click));
+            menuDevice.DropDownOpening += menuDevice_DropDownOpening;
+            menuStrip.Items.Add(menuDevice);
 
             tabControl.Dock = DockStyle.Fill;
             tabControl.SelectedIndexChanged += (s, e) => selectDevice();

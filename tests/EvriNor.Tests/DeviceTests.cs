@@ -1,0 +1,127 @@
+using DeviceSimulator;
+using EvriNor.ConfigProvider;
+using EvriNor.DeviceConnection;
+using EvriNor.DeviceProtocol;
+using EvriNor.Views;
+using System.Reflection;
+
+namespace EvriNor.Tests
+{
+    /// <summary>
+    /// Protocol and Connection_Network against the device simulator on loopback; each test has a
+    /// fresh simulator that the test stops.
+    /// </summary>
+    public class DeviceTests : IDisposable
+    {
+        private readonly formProgress _progress = new formProgress();
+        private readonly Simulator _simulator = new Simulator("TestDash", "01020304");
+        private Connection _connection;
+        private Protocol _protocol;
+        private byte[] _mac = { 1, 2, 3, 4 };
+
+        public DeviceTests()
+        {
+            _simulator.Listen("127.0.0.1");
+        }
+
+        public void Dispose()
+        {
+            _connection?.disconnect();
+            _simulator.Dispose();
+        }
+
+        /// <summary>
+        /// Finds the simulator through ConnectionMain's scan and connects to it.
+        /// </summary>
+        private Connection scan()
+        {
+            Connection found = null;
+            using ManualResetEventSlim seen = new ManualResetEventSlim();
+            ConnectionMain.startScan(conn =>
+            {
+                if (conn.DeviceName != "TestDash") return;
+                found = conn;
+                seen.Set();
+            });
+            Assert.True(seen.Wait(5000), "the simulator was not found");
+            ConnectionMain.stopScan();
+            return found;
+        }
+
+        private void connect()
+        {
+            _connection = scan();
+            Assert.True(_connection.connect());
+            _protocol = Protocol.getProtocol(_connection.ProtocolVersion, _connection);
+            Program.deviceProtocol = _protocol;
+        }
+
+        /// <summary>
+        /// Runs a Protocol exchange off the test thread: the form made there installed the Windows
+        /// Forms synchronization context, which has no message loop to resume awaits on.
+        /// </summary>
+        private static T run<T>(Func<Task<T>> exchange)
+        {
+            return Task.Run(exchange).Result;
+        }
+
+        [Fact]
+        public void WrittenConfigurationWithAssetIsReadBackAndItsChecksumReported()
+        {
+            connect();
+            ConfigMain config = ConfigMain.getConfigByName("PowerDash5 Ver: 0001");
+            Program.activeConfig = config;
+            config.Data.Channel_Names_0001[2].Name = "Oil.Temp";
+            using (Bitmap bmp = new Bitmap(20, 10))
+            {
+                bmp.SetPixel(3, 4, Color.Red);
+                config.Assets.Add(AssetStruct.createAsset(bmp, AssetType.Image16Bit, "logo"));
+            }
+
+            var written = run(() => _protocol.writeConfig(config, _mac, _progress));
+            Assert.True(written.Item1, written.Item2);
+            var read = run(() => _protocol.readConfig(_mac, _progress));
+
+            Assert.True(read.Item1, read.Item2);
+            List<byte> expected = new List<byte>(), actual = new List<byte>();
+            config.getBytes(ref expected, out _);
+            read.Item3.getBytes(ref actual, out _);
+            Assert.Equal(expected, actual);
+            Assert.Equal("Oil.Temp", read.Item3.Data.Channel_Names_0001[2].Name);
+            Assert.Equal(AssetStruct.getBytes(config), AssetStruct.getBytes(read.Item3));
+        }
+
+        [Fact]
+        public void ConnectingATabWithAnotherConfigurationAsksToReadTheDevices()
+        {
+            connect();
+            ConfigMain config = ConfigMain.getConfigByName("MiniPad Ver: 0001");
+            Program.activeConfig = config;
+            var written = run(() => _protocol.writeConfig(config, _mac, _progress));
+            Assert.True(written.Item1, written.Item2);
+            using frmMain form = new frmMain();
+            MethodInfo attach = typeof(frmMain).GetMethod("attach", BindingFlags.NonPublic | BindingFlags.Instance);
+            typeof(frmMain).GetMethod("showConfig", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { config, null });
+            using Dialogs dialogs = new Dialogs();
+
+            attach.Invoke(form, new object[] { scan() });
+            Assert.Empty(dialogs.Shown);
+            config.Data.Channel_Names_0001[0].Name = "Throttle";
+            attach.Invoke(form, new object[] { scan() });
+
+            Assert.Equal(new[] { "Connect: The device holds another configuration than this tab. Read the device's configuration?" }, dialogs.Shown);
+        }
+
+        [Fact]
+        public void ReadingFromADeviceWithoutConfigurationGivesItsErrorText()
+        {
+            connect();
+            Assert.Equal(UInt32.MaxValue, _connection.ConfigCRC);
+
+            var read = run(() => _protocol.readConfig(_mac, _progress));
+
+            Assert.False(read.Item1);
+            Assert.Equal("No configuration stored", read.Item2);
+        }
+    }
+}
