@@ -270,6 +270,30 @@ namespace EvriNor
             tab.RefreshTab(true);
         }
 
+        private async void updateFirmware_Click(object sender, EventArgs e)
+        {
+            Device_s device = selectedDevice();
+            OpenFileDialog dialog = new OpenFileDialog() { Filter = "Firmware (*.bin)|*.bin|All files (*.*)|*.*" };
+            if (dialog.ShowDialog(this) != DialogResult.OK) return;
+            byte[] firmware = File.ReadAllBytes(dialog.FileName);
+            if (await deviceJob("Update firmware", progress => device.protocol.writeUpdate(firmware, device.connection.DeviceMac, progress)))
+            {
+                MessageBox.Show("The firmware (" + firmware.Length + " bytes) was written.", "Update firmware", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+        }
+
+        private async void setClock_Click(object sender, EventArgs e)
+        {
+            Device_s device = selectedDevice();
+            var result = await device.protocol.setRTC(device.connection.DeviceMac);
+            MessageBox.Show(result.Item1 ? "The device clock was set to this computer's time." : result.Item2, "Set clock", MessageBoxButtons.OK, result.Item1 ? MessageBoxIcon.Information : MessageBoxIcon.Error);
+        }
+
+        private void liveChannels_Click(object sender, EventArgs e)
+        {
+            new LiveChannels(selectedDevice()).Show(this);
+        }
+
         /// <summary>
         /// Offers only what the selected tab's connection and configuration allow.
         /// </summary>
@@ -283,6 +307,8 @@ namespace EvriNor
             }
             menuDevice.DropDownItems[0].Enabled = true;
             menuDevice.DropDownItems[3].Enabled = connected && device.localConfig != null;
+            menuDevice.DropDownItems[5].Enabled = connected && device.localConfig?.hasRTC() == true;
+            menuDevice.DropDownItems[6].Enabled = connected && device.localConfig != null;
         }
 
         private void refreshTimer_Tick(object sender, EventArgs e)
@@ -319,6 +345,9 @@ namespace EvriNor
             menuDevice.DropDownItems.Add(new ToolStripMenuItem("&Disconnect", null, disconnect_Click));
             menuDevice.DropDownItems.Add(new ToolStripMenuItem("&Read configuration", null, readConfig_Click));
             menuDevice.DropDownItems.Add(new ToolStripMenuItem("&Write configuration", null, writeConfig_Click));
+            menuDevice.DropDownItems.Add(new ToolStripMenuItem("Update &firmware...", null, updateFirmware_Click));
+            menuDevice.DropDownItems.Add(new ToolStripMenuItem("Set &clock", null, setClock_Click));
+            menuDevice.DropDownItems.Add(new ToolStripMenuItem("&Live channels...", null, liveChannels_Click));
             menuDevice.DropDownOpening += menuDevice_DropDownOpening;
             menuStrip.Items.Add(menuDevice);
 

@@ -123,5 +123,43 @@ namespace EvriNor.Tests
             Assert.False(read.Item1);
             Assert.Equal("No configuration stored", read.Item2);
         }
+    
+        [Fact]
+        public void FirmwareOfSeveralChunksArrivesWhole()
+        {
+            connect();
+            byte[] firmware = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7)).ToArray();
+
+            var result = run(() => _protocol.writeUpdate(firmware, _mac, _progress));
+
+            Assert.True(result.Item1, result.Item2);
+            Assert.Equal(firmware, _simulator.Firmware);
+        }
+
+        [Fact]
+        public void ForcedChannelReadsItsValueAndReleaseAllGivesZero()
+        {
+            connect();
+            Assert.True(run(() => _protocol.forceChannel(3, true, 12.5f, _mac)).Item1);
+            Assert.True(run(() => _protocol.forceChannel(45, true, -4f, _mac)).Item1);
+
+            // 50 channels take two answers of at most 40 values.
+            var values = run(() => _protocol.readLiveChannel(1, 50, _mac));
+            Assert.True(values.Item1, values.Item3);
+            Assert.Equal(50, values.Item2.Length);
+            Assert.Equal(12.5f, values.Item2[2]);
+            Assert.Equal(-4f, values.Item2[44]);
+
+            Assert.True(run(() => _protocol.UnforceAll(_mac)).Item1);
+            Assert.Equal(0f, run(() => _protocol.readLiveChannel(3, 1, _mac)).Item2[0]);
+        }
+
+        [Fact]
+        public void SetClockIsAnswered()
+        {
+            connect();
+            var result = run(() => _protocol.setRTC(_mac));
+            Assert.True(result.Item1, result.Item2);
+        }
     }
 }
