@@ -3,7 +3,6 @@ using System.Reflection;
 using static EvriNor.ConfigProvider.DataTypes;
 
 // Every test sets the static Program.activeConfig, so test classes must not run at the same time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace EvriNor.Tests
 {
