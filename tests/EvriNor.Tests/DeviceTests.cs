@@ -66,7 +66,7 @@ namespace EvriNor.Tests
         }
 
         [Fact]
-        public void WrittenConfigurationWithAssetIsReadBackAndItsChecksumReported()
+        public void WrittenConfigurationWithAssetIsReadBack()
         {
             connect();
             ConfigMain config = ConfigMain.getConfigByName("PowerDash5 Ver: 0001");
