@@ -36,35 +36,33 @@ namespace EvriNor.ConfigProvider.Devices
             {
                 new Inputs_0001
                 {
-                    // The names say analog but every input is declared digital; the declared type
-                    // is what the configuration uses.
                     Name = "Analog IN 1",
-                    InputType = InputsOutputsType.Digital,
+                    InputType = InputsOutputsType.Analog,
                 },
                 new Inputs_0001
                 {
                     Name = "Analog IN 2",
-                    InputType = InputsOutputsType.Digital,
+                    InputType = InputsOutputsType.Analog,
                 },
                 new Inputs_0001
                 {
                     Name = "Analog IN 3",
-                    InputType = InputsOutputsType.Digital,
+                    InputType = InputsOutputsType.Analog,
                 },
                 new Inputs_0001
                 {
                     Name = "Analog IN 4",
-                    InputType = InputsOutputsType.Digital,
+                    InputType = InputsOutputsType.Analog,
                 },
                 new Inputs_0001
                 {
                     Name = "Analog IN 5",
-                    InputType = InputsOutputsType.Digital,
+                    InputType = InputsOutputsType.Analog,
                 },
                 new Inputs_0001
                 {
                     Name = "Analog IN 6",
-                    InputType = InputsOutputsType.Digital,
+                    InputType = InputsOutputsType.Analog,
                 },
             };
 
