@@ -104,7 +104,7 @@ namespace EvriNor.Tests
         [Fact]
         public void DigitalInputInvertsButCannotBeDigitized()
         {
-            Program.activeConfig = ConfigMain.getConfigByName("KK_CTA_68_IOC Ver: 0001");
+            Program.activeConfig = ConfigMain.getConfigByName("MiniPad Ver: 0001");
             var input = Program.activeConfig.Data.Inputs_0001[1];
             using var form = new Views.Inputs_0001();
 
