@@ -8,7 +8,7 @@ namespace EvriNor
     /// <summary>
     /// The main window: a menu and one DeviceTab per Device_s.
     /// </summary>
-    public class frmMain : Form
+    public class frmMain : Form, IMessageFilter
     {
         private MenuStrip menuStrip;
         private ToolStripMenuItem menuFile;
@@ -21,6 +21,7 @@ namespace EvriNor
             InitializeComponent();
             // The first tab is added once the window is shown, so its start page gets shown too.
             Shown += (s, e) => addTab(new Device_s());
+            Application.AddMessageFilter(this);
         }
 
         private DeviceTab selectedTab()
@@ -343,16 +344,15 @@ namespace EvriNor
         }
 
         /// <summary>
-        /// Mono runs no menu shortcut keys, so F1 is caught here.
+        /// Mono runs no menu shortcut keys, and a key pressed in a hosted view does not reach this
+        /// form, so F1 is caught before any control gets it.
         /// </summary>
-        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        public bool PreFilterMessage(ref Message m)
         {
-            if (keyData == Keys.F1)
-            {
-                help_Click(this, EventArgs.Empty);
-                return true;
-            }
-            return base.ProcessCmdKey(ref msg, keyData);
+            const int WM_KEYDOWN = 0x100;
+            if (m.Msg != WM_KEYDOWN || (Keys)(int)m.WParam != Keys.F1) return false;
+            help_Click(this, EventArgs.Empty);
+            return true;
         }
 
         private void InitializeComponent()
