@@ -123,6 +123,9 @@ namespace EvriNor.Tests
         private static List<string> answerFileDialogs(string path, Action run)
         {
             List<string> shown = new List<string>();
+            // Mono's file dialog opens the folder it used last, often the desktop, and refuses
+            // every path while that folder is missing.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             using System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer() { Interval = 50 };
             timer.Tick += (s, e) =>
             {
