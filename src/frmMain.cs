@@ -167,6 +167,10 @@ namespace EvriNor
             {
                 addTab(new Device_s());
             }
+            // Mono leaves the selected index past the end when the selected page goes, so a
+            // neighbouring page is selected first.
+            int index = tabControl.TabPages.IndexOf(page);
+            tabControl.SelectedIndex = index > 0 ? index - 1 : 1;
             tabControl.TabPages.Remove(page);
             selectDevice();
         }
@@ -300,7 +304,8 @@ namespace EvriNor
 
         private void liveChannels_Click(object sender, EventArgs e)
         {
-            new LiveChannels(selectedDevice()).Show(this);
+            using LiveChannels dialog = new LiveChannels(selectedDevice());
+            dialog.ShowDialog(this);
         }
 
         /// <summary>
