@@ -17,6 +17,7 @@ namespace EvriNor.Views
         private DataGridViewButtonColumn Column4;
         private DataGridViewButtonColumn Column5;
         private Button buttonReleaseAll;
+        private Button buttonClose;
         private System.Windows.Forms.Timer timerRead;
 
         private Protocol _protocol;
@@ -107,6 +108,19 @@ namespace EvriNor.Views
             await exchange(() => _protocol.UnforceAll(_mac));
         }
 
+        /// <summary>
+        /// The window is a dialog, so no other exchange starts while it is open; it closes only
+        /// once its own exchange has ended.
+        /// </summary>
+        private async void LiveChannels_FormClosing(object? sender, FormClosingEventArgs e)
+        {
+            timerRead.Stop();
+            if (!_busy) return;
+            e.Cancel = true;
+            while (_busy) await Task.Delay(10);
+            Close();
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))
@@ -126,6 +140,7 @@ namespace EvriNor.Views
             Column4 = new DataGridViewButtonColumn();
             Column5 = new DataGridViewButtonColumn();
             buttonReleaseAll = new Button();
+            buttonClose = new Button();
             timerRead = new System.Windows.Forms.Timer(components);
             ((ISupportInitialize)dataGridView1).BeginInit();
             SuspendLayout();
@@ -191,6 +206,15 @@ namespace EvriNor.Views
             buttonReleaseAll.Text = "Release all";
             buttonReleaseAll.Click += buttonReleaseAll_Click;
             // 
+            // buttonClose
+            // 
+            buttonClose.DialogResult = DialogResult.Cancel;
+            buttonClose.Dock = DockStyle.Bottom;
+            buttonClose.Name = "buttonClose";
+            buttonClose.Size = new Size(500, 30);
+            buttonClose.TabIndex = 2;
+            buttonClose.Text = "Close";
+            // 
             // timerRead
             // 
             timerRead.Enabled = true;
@@ -201,11 +225,14 @@ namespace EvriNor.Views
             // 
             AutoScaleDimensions = new SizeF(7F, 15F);
             AutoScaleMode = AutoScaleMode.Font;
-            ClientSize = new Size(500, 400);
+            CancelButton = buttonClose;
+            ClientSize = new Size(500, 430);
             Controls.Add(dataGridView1);
             Controls.Add(buttonReleaseAll);
+            Controls.Add(buttonClose);
             Name = "LiveChannels";
             Text = "Live channels";
+            FormClosing += LiveChannels_FormClosing;
             ((ISupportInitialize)dataGridView1).EndInit();
             ResumeLayout(false);
         }
