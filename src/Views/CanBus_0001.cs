@@ -365,6 +365,9 @@ namespace EvriNor.Views
             dataGridView2.Columns[1].AutoSizeMode = DataGridViewAutoSizeColumnMode.NotSet;
             dataGridView2.Columns[1].Width = 150;
             dataGridView2.Columns[8].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+            // The file holds names of at most 255 characters. Mono gives new cells the template's
+            // limit, not the column's, so the template gets it.
+            ((DataGridViewTextBoxCell)dataGridView2.Columns[0].CellTemplate).MaxInputLength = 255;
             dataGridView2.Dock = DockStyle.Bottom;
             dataGridView2.Size = new Size(800, 220);
             dataGridView2.TabIndex = 2;
@@ -373,6 +376,7 @@ namespace EvriNor.Views
             // 
             dataGridView1.Dock = DockStyle.Fill;
             dataGridView1.TabIndex = 1;
+            ((DataGridViewTextBoxCell)dataGridView1.Columns[0].CellTemplate).MaxInputLength = 255;
             // 
             // panel1
             // 

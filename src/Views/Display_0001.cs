@@ -328,8 +328,9 @@ namespace EvriNor.Views
             addColumn(new DataGridViewTextBoxColumn() { ReadOnly = true }, "SecondaryColor", "Secondary colour", 105);
             addColumn(new DataGridViewTextBoxColumn(), "MinValue", "Min", 55);
             addColumn(new DataGridViewTextBoxColumn(), "MaxValue", "Max", 55);
-            // The config stores the text with a one-byte length.
-            addColumn(new DataGridViewTextBoxColumn() { MaxInputLength = 255 }, "Text", "Text", 120);
+            // The config stores the text with a one-byte length; Mono gives new cells the
+            // template's limit, not the column's.
+            addColumn(new DataGridViewTextBoxColumn() { CellTemplate = new DataGridViewTextBoxCell() { MaxInputLength = 255 } }, "Text", "Text", 120);
             addColumn(new DataGridViewTextBoxColumn(), "DecimalPlaces", "Decimals", 60);
             addColumn(new DataGridViewButtonColumn(), "Channel", "Channel", 150);
             // 

@@ -243,7 +243,8 @@ namespace EvriNor.Views
             // Column1
             // 
             Column1.HeaderText = "Name";
-            Column1.MaxInputLength = 255;
+            // Mono gives new cells the template's limit, not the column's.
+            ((DataGridViewTextBoxCell)Column1.CellTemplate).MaxInputLength = 255;
             Column1.Name = "Column1";
             Column1.Resizable = DataGridViewTriState.False;
             Column1.SortMode = DataGridViewColumnSortMode.NotSortable;

@@ -42,6 +42,19 @@ namespace EvriNor.Tests
         }
 
         [Fact]
+        public void FrameAndChannelNamesTakeNoMoreThanTheFileHolds()
+        {
+            using Views.CanBus_0001 view = openView();
+            foreach (DataGridView grid in new[] { frames(view), channels(view) })
+            {
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                grid.BeginEdit(false);
+                Assert.Equal(255, ((TextBox)grid.EditingControl).MaxLength);
+                grid.CancelEdit();
+            }
+        }
+
+        [Fact]
         public void FrameAndChannelFieldsTypedInLandInTheConfigAndSurviveSaveAndOpen()
         {
             using Views.CanBus_0001 view = openView();
