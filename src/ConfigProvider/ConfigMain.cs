@@ -45,7 +45,8 @@ namespace EvriNor.ConfigProvider
 
             string serialized = JsonSerializer.Serialize(this, options);
 
-            return JsonSerializer.Deserialize<ConfigMain>(serialized, options)!;
+            // Deserialized as this device's own class, so its overrides (name, version) stay.
+            return (ConfigMain)JsonSerializer.Deserialize(serialized, GetType(), options)!;
         }
 
         public bool HasChanged(ConfigMain other)

@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.Json.Serialization;
 using static EvriNor.ConfigProvider.DataTypes;
 using static EvriNor.ConfigProvider.FunctionTypes;
 using Channel_Names_0001 = EvriNor.ConfigProvider.DataTypes.Channel_Names_0001;
@@ -27,6 +28,20 @@ namespace EvriNor.ConfigProvider
             Value = 1,
         }
 
+        // Each subclass is named in JSON by its getType number, so Clone and HasChanged keep it.
+        [JsonDerivedType(typeof(Function_Math_0001), 1)]
+        [JsonDerivedType(typeof(Function_Comparison_0001), 2)]
+        [JsonDerivedType(typeof(Function_Bit_Combine_0001), 3)]
+        [JsonDerivedType(typeof(Function_Counter_0001), 4)]
+        [JsonDerivedType(typeof(Function_Flash_0001), 5)]
+        [JsonDerivedType(typeof(Function_Button_Trigger_0001), 6)]
+        [JsonDerivedType(typeof(Function_LED_Bar_0001), 7)]
+        [JsonDerivedType(typeof(Function_Save_0001), 8)]
+        [JsonDerivedType(typeof(Function_Code_0001), 9)]
+        [JsonDerivedType(typeof(Function_Analog_Switch_0001), 10)]
+        [JsonDerivedType(typeof(Function_Logic_0001), 11)]
+        [JsonDerivedType(typeof(Function_ConfigPass_0001), 12)]
+        [JsonDerivedType(typeof(Function_NV_Counter_0001), 13)]
         public class FunctionTypeMain_0001 : DataMain
         {
             public ushort OutputChannel { get; set; }
@@ -462,10 +477,9 @@ namespace EvriNor.ConfigProvider
                 {
                     foreach (var input in c.Inputs)
                     {
-                        if (input == null) continue;
-                        // The input value is rounded to a channel number without checking the
-                        // input type, so a fixed value such as 5.0 also creates an edge from the
-                        // producer of channel 5. Values of 0 or below are skipped.
+                        // Only channel inputs make edges: a fixed value such as 5.0 is no channel.
+                        // Channel numbers of 0 or below are skipped.
+                        if (input == null || input.Type != InOutType_0001.Cannel) continue;
                         int src = (int)Math.Round(input.Value);
                         if (src <= 0) continue;
                         // A function reading its own output gets no edge; otherwise it could never
@@ -734,8 +748,7 @@ namespace EvriNor.ConfigProvider
 
             public override string[] getInputChannels()
             {
-                // Lists 7 labels while ToString shows all 8 inputs.
-                return new string[] { "Bit 1", "Bit 2", "Bit 3", "Bit 4", "Bit 5", "Bit 6", "Bit 7" };
+                return new string[] { "Bit 1", "Bit 2", "Bit 3", "Bit 4", "Bit 5", "Bit 6", "Bit 7", "Bit 8" };
             }
 
             public override System.Windows.Forms.DataGridViewRow[] getContentView()

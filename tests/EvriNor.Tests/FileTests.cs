@@ -85,6 +85,14 @@ namespace EvriNor.Tests
             Assert.Equal("MiniPad", device.GetString());
             device.localConfig.Data.Channel_Names_0001[0].Name = "Throttle";
             Assert.Equal("MiniPad*", device.GetString());
+
+            // The saved copy is a MiniPad with the same function types, and a type alone counts.
+            device.localConfig.Data.Functions_0001[0] = new FunctionTypes.Function_Bit_Combine_0001();
+            device.setSaved();
+            Assert.Equal("MiniPad", device.savedConfig.getName());
+            Assert.IsType<FunctionTypes.Function_Bit_Combine_0001>(device.savedConfig.Data.Functions_0001[0]);
+            device.localConfig.Data.Functions_0001[0] = new FunctionTypes.Function_Flash_0001();
+            Assert.Equal("MiniPad*", device.GetString());
         }
     }
 }
