@@ -360,9 +360,9 @@ namespace EvriNor.DeviceConnection
 						{
 							if (data.Length != 54)
 							{
-								// A malformed datagram ends the whole listener task, so later
-								// announcements are not received.
-								return;
+								// A malformed datagram is dropped, and the listener waits for the
+								// next announcement.
+								continue;
 							}
 							else
 							{
@@ -377,7 +377,7 @@ namespace EvriNor.DeviceConnection
 
 						if (!valids.SequenceEqual(data.AsSpan(0, valids.Length).ToArray()))
 						{
-							return;
+							continue;
 						}
 
 						byte checksum = (byte)(0xAC);
@@ -387,7 +387,7 @@ namespace EvriNor.DeviceConnection
 						}
 						if (checksum != data[data.Length - 1])
 						{
-							return;
+							continue;
 						}
 						byte[] mac = new byte[4];
 						Array.Copy(data, 6, mac, 0, 4);

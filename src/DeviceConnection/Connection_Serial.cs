@@ -134,6 +134,8 @@ namespace EvriNor.DeviceConnection
 
 			public void stop()
 			{
+				// A stop before the reply ends the timer too, so it doesn't reopen the port.
+				rtsTimer?.Dispose();
 				try
 				{
 					Stream.Close();

@@ -242,8 +242,8 @@ namespace EvriNor.DeviceProtocol
 
         /// <summary>
         /// Reads count float channels starting at begin. If the device returns fewer values than
-        /// asked, the rest is requested again from begin + returned. A device that always returns 0
-        /// values would make this recurse without end.
+        /// asked, the rest is requested again from begin + returned; an answer with no values at
+        /// all is an error, as asking again would get the same answer.
         /// </summary>
         public async Task<(bool,float[],string)> readLiveChannel(ushort begin, ushort count, byte[] mac)
         {
@@ -268,6 +268,10 @@ namespace EvriNor.DeviceProtocol
                 return (false, null, "Wrong begin");
             }
             uint dataCount = BitConverter.ToUInt16(ansData, 2);
+            if (dataCount == 0)
+            {
+                return (false, null, "No values for channels from " + begin);
+            }
             for (int i=0;i<dataCount;i++)
             {
                 retVal.Add(BitConverter.ToSingle(ansData, i * 4 + 4));

@@ -21,6 +21,11 @@ namespace DeviceSimulator
         /// </summary>
         private static readonly byte[] EMPTY_ASSETS = { 0x53, 0x57, 0x43, 0x41, 1, 0, 14, 0, 0, 0, 0xFF, 0xFF, 0xFF, 0xFF };
 
+        /// <summary>
+        /// Channels 1 to 150, as on a PowerDash5; an answer holds no values past the last.
+        /// </summary>
+        private const int CHANNEL_COUNT = 150;
+
         private readonly string _name;
         private readonly byte[] _id;
         private byte[] _config;
@@ -227,7 +232,7 @@ namespace DeviceSimulator
                 case 0x30:
                     ushort first = BitConverter.ToUInt16(data, 0);
                     // At most 40 values, so that the frame fits Protocol's 180-byte buffer.
-                    ushort count = Math.Min(BitConverter.ToUInt16(data, 2), (ushort)40);
+                    ushort count = (ushort)Math.Min(Math.Min((int)BitConverter.ToUInt16(data, 2), 40), Math.Max(0, CHANNEL_COUNT + 1 - first));
                     List<byte> values = new List<byte>(BitConverter.GetBytes(first));
                     values.AddRange(BitConverter.GetBytes(count));
                     for (int i = 0; i < count; i++)

@@ -3,6 +3,9 @@ using EvriNor.ConfigProvider;
 using EvriNor.DeviceConnection;
 using EvriNor.DeviceProtocol;
 using EvriNor.Views;
+using RJCP.IO.Ports;
+using System.Diagnostics;
+using System.Net.Sockets;
 using System.Reflection;
 
 namespace EvriNor.Tests
@@ -33,7 +36,8 @@ namespace EvriNor.Tests
         /// <summary>
         /// Finds the simulator through ConnectionMain's scan and connects to it.
         /// </summary>
-        private Connection scan()
+        /// <param name="stray">a datagram sent to the announcement port before the device's</param>
+        private Connection scan(byte[] stray = null)
         {
             Connection found = null;
             using ManualResetEventSlim seen = new ManualResetEventSlim();
@@ -43,6 +47,11 @@ namespace EvriNor.Tests
                 found = conn;
                 seen.Set();
             });
+            if (stray != null)
+            {
+                using UdpClient udp = new UdpClient();
+                udp.Send(stray, stray.Length, "127.0.0.1", 5273);
+            }
             Assert.True(seen.Wait(5000), "the simulator was not found");
             ConnectionMain.stopScan();
             return found;
@@ -152,6 +161,39 @@ namespace EvriNor.Tests
 
             Assert.True(run(() => _protocol.UnforceAll(_mac)).Item1);
             Assert.Equal(0f, run(() => _protocol.readLiveChannel(3, 1, _mac)).Item2[0]);
+
+            // The device has 150 channels: asking past them ends with an error, not endless asking.
+            Task<(bool, float[], string)> past = Task.Run(() => _protocol.readLiveChannel(148, 5, _mac));
+            Assert.True(past.Wait(5000), "the read past the last channel did not end");
+            Assert.False(past.Result.Item1);
+        }
+
+        [Fact]
+        public void AMalformedAnnouncementIsDroppedAndTheDeviceStillFound()
+        {
+            Assert.Equal("TestDash", scan(new byte[] { 0x53, 0x57, 0x43 }).DeviceName);
+        }
+
+        [Fact]
+        public void ASerialPortLeftWhenTheScanStopsEarlyIsNotOpenedAgain()
+        {
+            // One end of a pseudo terminal pair is found as a serial port; nothing answers at the
+            // other end, which counts the ident requests that arrive.
+            using Process socat = Process.Start("socat", "pty,raw,echo=0,link=/dev/ttyUSB7 pty,raw,echo=0,link=/tmp/evrinor-silent");
+            while (!File.Exists("/dev/ttyUSB7") || !File.Exists("/tmp/evrinor-silent")) Thread.Sleep(50);
+            using SerialPortStream other = new SerialPortStream() { PortName = "/tmp/evrinor-silent" };
+            other.Open();
+
+            ConnectionMain.startScan(conn => { });
+            Thread.Sleep(500);
+            ConnectionMain.stopScan();
+            // The port would have been opened again 2 s after the scan began.
+            Thread.Sleep(2500);
+            socat.Kill();
+            File.Delete("/dev/ttyUSB7");
+            File.Delete("/tmp/evrinor-silent");
+
+            Assert.Equal(12, other.BytesToRead);
         }
 
         [Fact]
