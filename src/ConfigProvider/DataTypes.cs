@@ -327,6 +327,11 @@ namespace EvriNor.ConfigProvider
                 {
                     tmp = tmp + "$" + pageName + "$" + ((UInt16)xPos).ToString("X4") + "$" + ((UInt16)yPos).ToString("X4");
                 }
+                if (tmp.Length > 255)
+                {
+                    errorText = "Name too long: " + Name;
+                    return false;
+                }
                 data.AddRange(getConfigString(tmp));
 
                 errorText = "";
@@ -481,7 +486,7 @@ namespace EvriNor.ConfigProvider
                 }
                 else
                 {
-                    EvriNor.Views.Channel_Names_0001 form = new EvriNor.Views.Channel_Names_0001(oldChannel);
+                    using EvriNor.Views.Channel_Names_0001 form = new EvriNor.Views.Channel_Names_0001(oldChannel);
                     form.ShowDialog();
                     return form.getSelectedChannel();
                 }
@@ -665,12 +670,13 @@ namespace EvriNor.ConfigProvider
 
                 for (int i = 0; i < count; i++)
                 {
-                    if (i >= Channels.Length)
+                    // Channels past the frame's own are read into a spare one and dropped, so the
+                    // next frame starts where it should.
+                    if (i == Channels.Length)
                     {
                         System.Windows.Forms.MessageBox.Show("More Channels thes Supported", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
-                        return;
                     }
-                    var channel = Channels[i];
+                    var channel = i < Channels.Length ? Channels[i] : new RxTxChannel_0001();
 
                     channel.Name = getStringFromConfig(data, ref pos);
                     if (import)

@@ -17,8 +17,8 @@ namespace EvriNor.Views
         ushort _oldChannel = 0;
         bool _channelSelect = false;
         /// <summary>
-        /// Zero means no channel is picked. Select refuses zero, and Cancel resets to zero, so
-        /// callers read zero as nothing chosen.
+        /// Zero means no channel is picked. Select refuses zero, and Cancel or the close box
+        /// resets to zero, so callers read zero as nothing chosen.
         /// </summary>
         ushort _selectedChannel = 0;
         Action _selectCallback = null;
@@ -84,6 +84,9 @@ namespace EvriNor.Views
                 // Empty segments are dropped and each segment is trimmed, so "Pump..Main" and
                 // "Pump. Main" both become folder "Pump" with channel "Main".
                 var cleaned = full.Split('.').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
+                // A name of only dots and spaces leaves no segment, so it is skipped too.
+                if (cleaned.Length == 0)
+                    continue;
 
                 TreeNodeCollection currentNodes = treeView1.Nodes;
 
@@ -192,6 +195,7 @@ namespace EvriNor.Views
             }
             // A double-click on a folder leaves the selection at zero and keeps the dialog open.
             if (_selectedChannel == 0) return;
+            DialogResult = DialogResult.OK;
             this.Close();
         }
 
@@ -218,7 +222,18 @@ namespace EvriNor.Views
                 MessageBox.Show("No channel selected", "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
+            DialogResult = DialogResult.OK;
             this.Close();
+        }
+
+        /// <summary>
+        /// Only Select and a double-click on a channel confirm the choice; the close box clears it
+        /// as Cancel does.
+        /// </summary>
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (DialogResult != DialogResult.OK) _selectedChannel = 0;
+            base.OnFormClosing(e);
         }
 
         protected override void Dispose(bool disposing)

@@ -159,6 +159,9 @@ namespace EvriNor.Views
 
             ConfigProvider.DataTypes.Outputs_0001 outVar = (ConfigProvider.DataTypes.Outputs_0001)dataGridView1.Rows[e.RowIndex].Tag;
             if (outVar == null) { return; }
+            // Digitize and invert are greyed for an analog output in analog mode, so a click
+            // there changes nothing.
+            bool locked = outVar.OutputType == InputsOutputsType.Analog && outVar.Mode == InputsOutputsType.Analog;
 
             // Only analog outputs can switch mode; a digital output's mode cell is greyed and
             // read-only.
@@ -177,7 +180,7 @@ namespace EvriNor.Views
                     outVar.Invert = 0;
                 }
             }
-            if (e.ColumnIndex == 2)
+            if (e.ColumnIndex == 2 && !locked)
             {
                 if (outVar.Convert == 0)
                 {
@@ -188,7 +191,7 @@ namespace EvriNor.Views
                     outVar.Convert = 0;
                 }
             }
-            if (e.ColumnIndex == 3)
+            if (e.ColumnIndex == 3 && !locked)
             {
                 if (outVar.Invert == 0)
                 {

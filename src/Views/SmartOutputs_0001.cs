@@ -198,6 +198,9 @@ namespace EvriNor.Views
             {
                 return;
             }
+            // Digitize and Invert are locked for an analog output in analog mode, and a click on
+            // them changes nothing.
+            bool locked = output.OutputType == InputsOutputsType.Analog && output.Mode == InputsOutputsType.Analog;
             // Only outputs whose OutputType is Analog can change mode. For digital outputs, column
             // 1 is read-only and the click does nothing.
             if (e.ColumnIndex == 1 && output.OutputType == InputsOutputsType.Analog)
@@ -216,7 +219,7 @@ namespace EvriNor.Views
                     output.Invert = 0;
                 }
             }
-            if (e.ColumnIndex == 2)
+            if (e.ColumnIndex == 2 && !locked)
             {
                 if (output.Convert == 0)
                 {
@@ -227,7 +230,7 @@ namespace EvriNor.Views
                     output.Convert = 0;
                 }
             }
-            if (e.ColumnIndex == 3)
+            if (e.ColumnIndex == 3 && !locked)
             {
                 if (output.Invert == 0)
                 {

@@ -44,6 +44,8 @@ namespace EvriNor.Tests
             }
             Assert.Equal("Pump.Current", DataTypes.Channel_Names_0001.getChannelName(channel));
             config.Data.Channel_Names_0001[channel - 1].renameChannel("Motor. Current");
+            // A name of only dots and spaces is no channel to list, and the others still are.
+            config.Data.Channel_Names_0001[fan - 1].renameChannel(". .");
 
             using var browser = new Views.Channel_Names_0001();
             browser.Show();
@@ -53,7 +55,9 @@ namespace EvriNor.Tests
             using var outputs = new Views.Outputs_0001();
             outputs.Show();
             tree.SelectedNode = tree.Nodes["F:MOTOR"].Nodes[0];
-            // The picker is a modal dialog of its own: its Select button is pressed for the user.
+            // The picker is a modal dialog of its own: its Select button, or else its close box,
+            // is pressed for the user.
+            bool closeBox = false;
             var picker = new System.Windows.Forms.Timer() { Interval = 50 };
             picker.Tick += (s, e) =>
             {
@@ -61,14 +65,20 @@ namespace EvriNor.Tests
                 if (form == null) return;
                 TreeView pickTree = form.Controls.OfType<TreeView>().Single();
                 pickTree.SelectedNode = pickTree.Nodes["F:MOTOR"].Nodes[0];
-                form.Controls.OfType<Button>().Single(b => b.Text == "Select").PerformClick();
+                if (closeBox) form.Close();
+                else form.Controls.OfType<Button>().Single(b => b.Text == "Select").PerformClick();
             };
             picker.Start();
             click(outputs, 6, 0);
-            picker.Stop();
 
             Assert.Equal(channel, config.Data.Outputs_0001[0].Channel);
             Assert.Equal("Motor. Current", grid(outputs).Rows[0].Cells[6].Value);
+
+            // Closed by its close box, the picker confirms nothing, just as Cancel / Clear.
+            closeBox = true;
+            click(outputs, 6, 1);
+            picker.Stop();
+            Assert.Equal(0, config.Data.Outputs_0001[1].Channel);
         }
 
         [Fact]
@@ -90,6 +100,14 @@ namespace EvriNor.Tests
             }
             Assert.Equal(2.5f, config.Data.Outputs_0001[1].LowThreshold);
             Assert.Equal("2.5", grid(outputs).Rows[1].Cells[4].Value);
+
+            // The RGB LED in analog mode: its greyed digitize and invert cells change nothing.
+            click(outputs, 1, 2);
+            click(outputs, 2, 2);
+            click(outputs, 3, 2);
+            Assert.Equal(0, config.Data.Outputs_0001[2].Convert);
+            Assert.Equal(0, config.Data.Outputs_0001[2].Invert);
+            Assert.True(grid(outputs).Rows[2].Cells[4].ReadOnly);
         }
 
         [Fact]
