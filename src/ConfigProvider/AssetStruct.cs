@@ -332,6 +332,7 @@ namespace EvriNor.ConfigProvider {
 			Graphics gfx = Graphics.FromImage(bitmap);
 
 			gfx.Clear(secondary);
+			gfx.Dispose();
 
 			if (Type != AssetType.AsciiFont)
 				throw new Exception("Asset is not a font!");
@@ -351,6 +352,7 @@ namespace EvriNor.ConfigProvider {
             uint charPos = BitConverter.ToUInt16(Data, charX * 2);
             byte charWidth = Data[charPos++];
             
+            bitmap.Dispose();
             // The extra column adds spacing after the glyph and is left unpainted.
             Bitmap newBitmap = new Bitmap(charWidth + 1, Height);
             
@@ -381,32 +383,36 @@ namespace EvriNor.ConfigProvider {
 			byte a2 = (byte)((SecondaryColor >> 0) & 0xFF);
 			Color secondary = Color.FromArgb(r2, g2, b2, a2);
 
-			// Width per character is used as an upper bound. The result is cropped to the real
-			// advance, xPos, below.
-			Bitmap tempBitmap = new Bitmap(Width * text.Length, Height);
+			// Width plus the spacing column per character is used as an upper bound. The result is
+			// cropped to the real advance, xPos, below; an empty text gives one blank column, as a
+			// bitmap can't have no width.
+			Bitmap tempBitmap = new Bitmap(Math.Max(1, (Width + 1) * text.Length), Height);
 
 			Graphics gfx = Graphics.FromImage(tempBitmap);
 			gfx.Clear(secondary);
 
-			if (Type != AssetType.AsciiFont)
+			if (Type != AssetType.AsciiFont) {
+				gfx.Dispose();
 				return tempBitmap;
+			}
 
 
 
 			int xPos = 0;
 
 			for (int x = 0; x < text.Length; x++) {
-				Bitmap asciiChar = getChar(text[x], PrimaryColor, SecondaryColor);
+				using Bitmap asciiChar = getChar(text[x], PrimaryColor, SecondaryColor);
 				gfx.DrawImage(asciiChar, new Point(xPos, 0));
 				xPos += asciiChar.Width;
 			}
 
-			Bitmap returnBitmap = new Bitmap(xPos, Height);
+			Bitmap returnBitmap = new Bitmap(Math.Max(1, xPos), Height);
 			Graphics rgfx = Graphics.FromImage(returnBitmap);
 			rgfx.DrawImage(tempBitmap, new Point(0, 0));
 			rgfx.Dispose();
 
             gfx.Dispose();
+			tempBitmap.Dispose();
 
 			return returnBitmap;
 		}
@@ -547,7 +553,8 @@ namespace EvriNor.ConfigProvider {
 				// punctuation and spaces.
 				string text = "ABC" + (char)32 + "efg" + (char)32 + "123" + (char)32 + "!?+-.!";
 
-				Bitmap tempBitmap = new Bitmap(Width * text.Length, Height);
+				// Each glyph takes up to Width plus its spacing column.
+				Bitmap tempBitmap = new Bitmap((Width + 1) * text.Length, Height);
 
 				Graphics gfx = Graphics.FromImage(tempBitmap);
 
@@ -562,7 +569,7 @@ namespace EvriNor.ConfigProvider {
 				int xPos = 0;
 
 				for (int x = 0; x < text.Length; x++) {
-					Bitmap asciiChar = getChar(text[x], PrimaryColor, SecondaryColor);
+					using Bitmap asciiChar = getChar(text[x], PrimaryColor, SecondaryColor);
 					gfx.DrawImage(asciiChar, new Point(xPos, 0));
 					xPos += asciiChar.Width;
 				}
@@ -573,6 +580,7 @@ namespace EvriNor.ConfigProvider {
 				rgfx.Dispose();
 
                 gfx.Dispose();
+				tempBitmap.Dispose();
 
 				return returnBitmap;
 			}

@@ -235,7 +235,7 @@ namespace EvriNor.Views
                     if (element.PageId != selected.PageId || element.Type == DisplayElementType.None) { continue; }
 
                     AssetStruct? asset = AssetStruct.getAssetById(element.PrimaryAssetId);
-                    // getString cannot make a bitmap of no width, so an empty text is outlined.
+                    // An empty text would draw nothing, so it is outlined.
                     if (asset != null && !(asset.Type == AssetType.AsciiFont && string.IsNullOrEmpty(element.Text)))
                     {
                         using (Bitmap bmp = asset.Type == AssetType.AsciiFont ? asset.getString(element.Text, element.PrimaryColor, element.SecondaryColor) : asset.toBitmap(element.PrimaryColor, element.SecondaryColor))

@@ -30,14 +30,14 @@ namespace EvriNor.Tests
         }
 
         /// <summary>
-        /// An 8 pixel high font whose every glyph is two solid columns.
+        /// An 8 pixel high font whose every glyph is two solid columns, as wide as the font.
         /// </summary>
         private static AssetStruct font()
         {
             List<byte> data = new List<byte>();
             for (int i = 0; i < 94; i++) data.AddRange(BitConverter.GetBytes((ushort)188));
             data.AddRange(new byte[] { 2, 0xFF, 0xFF });
-            return new AssetStruct() { Type = AssetType.AsciiFont, Name = "font", Width = 8, Height = 8, Data = data.ToArray(), Size = (uint)data.Count };
+            return new AssetStruct() { Type = AssetType.AsciiFont, Name = "font", Width = 2, Height = 8, Data = data.ToArray(), Size = (uint)data.Count };
         }
 
         [Fact]
@@ -127,6 +127,10 @@ namespace EvriNor.Tests
                 Assert.Equal(Color.Black.ToArgb(), page.GetPixel(302, 107).ToArgb());
                 Assert.Equal(Color.Gray.ToArgb(), page.GetPixel(519, 200).ToArgb());
                 Assert.Equal(Color.Black.ToArgb(), page.GetPixel(400, 300).ToArgb());
+            }
+            using (Bitmap empty = font().getString(""))
+            {
+                Assert.Equal(8, empty.Height);
             }
         }
 
