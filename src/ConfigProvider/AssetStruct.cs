@@ -5,11 +5,11 @@ using System.Linq;
 using System.Text;
 
 namespace EvriNor.ConfigProvider {
+	/// <summary>
+	/// One asset as stored in the asset file. Data holds the pixel or glyph bytes in the layout
+	/// given by Type, and Size is its length in bytes.
+	/// </summary>
 	public class AssetStruct {
-		/// <summary>
-		/// One asset as stored in the asset file. Data holds the pixel or glyph bytes in the layout
-		/// given by Type, and Size is its length in bytes.
-		/// </summary>
 		private static readonly byte[] TYPE_ASSET_0001_START = new byte[] { 0x0B, 0x0C, 0xFF, 0xFA };
 
 		public AssetType Type { get; set; }
@@ -38,7 +38,7 @@ namespace EvriNor.ConfigProvider {
 
 			foreach (var asset in config.Assets) {
 				if (!asset.getBytes(ref bytes))
-					return null; ;
+					return null;
 			}
 
 			bytes.AddRange(TYPE_ASSETFILE_0001_END);
@@ -67,10 +67,10 @@ namespace EvriNor.ConfigProvider {
 
 			// The reader copies exactly this many data bytes, so Size must equal Data.Length or
 			// the following assets are misread.
-			bytes.AddRange(BitConverter.GetBytes((uint)Size));
+			bytes.AddRange(BitConverter.GetBytes(Size));
 
-			bytes.AddRange(BitConverter.GetBytes((ushort)Width));
-			bytes.AddRange(BitConverter.GetBytes((ushort)Height));
+			bytes.AddRange(BitConverter.GetBytes(Width));
+			bytes.AddRange(BitConverter.GetBytes(Height));
 
 			bytes.AddRange(new byte[16]);
 			bytes.AddRange(Data);
@@ -179,7 +179,7 @@ namespace EvriNor.ConfigProvider {
 			return Program.activeConfig.Assets[assetId - 1];
 		}
 
-		private static byte[] get8R8B8G(Bitmap bmp) {
+		private static byte[] get8R8G8B(Bitmap bmp) {
 			List<byte> bytes = new List<byte>();
 			for (int y = 0; y < bmp.Height; y++) {
 				for (int x = 0; x < bmp.Width; x++) {
@@ -291,7 +291,7 @@ namespace EvriNor.ConfigProvider {
 				// The stored order is R, G, B per pixel, 3 bytes each.
 				asset.Width = (ushort)bmp.Width;
 				asset.Height = (ushort)bmp.Height;
-				asset.Data = get8R8B8G(bmp);
+				asset.Data = get8R8G8B(bmp);
 				asset.Size = (uint)asset.Data.Length;
 			} else if (type == AssetType.Image16Bit) {
 				asset.Width = (ushort)bmp.Width;
@@ -316,17 +316,17 @@ namespace EvriNor.ConfigProvider {
 		}
 
 		public Bitmap getChar(char character, uint PrimaryColor = 0xFFFFFFFF, uint SecondaryColor = 0xFF000000) {
-			byte r1 = (byte)((PrimaryColor >> 24) & 0xFF);
-			byte g1 = (byte)((PrimaryColor >> 16) & 0xFF);
-			byte b1 = (byte)((PrimaryColor >> 8) & 0xFF);
-			byte a1 = (byte)((PrimaryColor >> 0) & 0xFF);
-			Color primary = Color.FromArgb(r1, g1, b1, a1);
+			byte a1 = (byte)((PrimaryColor >> 24) & 0xFF);
+			byte r1 = (byte)((PrimaryColor >> 16) & 0xFF);
+			byte g1 = (byte)((PrimaryColor >> 8) & 0xFF);
+			byte b1 = (byte)((PrimaryColor >> 0) & 0xFF);
+			Color primary = Color.FromArgb(a1, r1, g1, b1);
 
-			byte r2 = (byte)((SecondaryColor >> 24) & 0xFF);
-			byte g2 = (byte)((SecondaryColor >> 16) & 0xFF);
-			byte b2 = (byte)((SecondaryColor >> 8) & 0xFF);
-			byte a2 = (byte)((SecondaryColor >> 0) & 0xFF);
-			Color secondary = Color.FromArgb(r2, g2, b2, a2);
+			byte a2 = (byte)((SecondaryColor >> 24) & 0xFF);
+			byte r2 = (byte)((SecondaryColor >> 16) & 0xFF);
+			byte g2 = (byte)((SecondaryColor >> 8) & 0xFF);
+			byte b2 = (byte)((SecondaryColor >> 0) & 0xFF);
+			Color secondary = Color.FromArgb(a2, r2, g2, b2);
 
 			Bitmap bitmap = new Bitmap(Width, Height);
 			Graphics gfx = Graphics.FromImage(bitmap);
@@ -361,10 +361,10 @@ namespace EvriNor.ConfigProvider {
                 // With Height 12 a column is 2 bytes, and only the top 4 bits of the second byte
                 // are used.
                 for (int y = 0; y < Height; y += 8) {
-                    byte charYPos = Data[charPos++];
+                    byte columnByte = Data[charPos++];
 
                     for (int b = 0; b < 8 && y + b < Height; b++) {
-                        if ((charYPos & (0b10000000 >> b)) != 0) {
+                        if ((columnByte & (0b10000000 >> b)) != 0) {
                             newBitmap.SetPixel(x, y + b, primary);
                         } else {
                             newBitmap.SetPixel(x, y + b, secondary);
@@ -377,11 +377,11 @@ namespace EvriNor.ConfigProvider {
 		}
 
 		public Bitmap getString(string text, uint PrimaryColor = 0xFFFFFFFF, uint SecondaryColor = 0xFF000000) {
-			byte r2 = (byte)((SecondaryColor >> 24) & 0xFF);
-			byte g2 = (byte)((SecondaryColor >> 16) & 0xFF);
-			byte b2 = (byte)((SecondaryColor >> 8) & 0xFF);
-			byte a2 = (byte)((SecondaryColor >> 0) & 0xFF);
-			Color secondary = Color.FromArgb(r2, g2, b2, a2);
+			byte a2 = (byte)((SecondaryColor >> 24) & 0xFF);
+			byte r2 = (byte)((SecondaryColor >> 16) & 0xFF);
+			byte g2 = (byte)((SecondaryColor >> 8) & 0xFF);
+			byte b2 = (byte)((SecondaryColor >> 0) & 0xFF);
+			Color secondary = Color.FromArgb(a2, r2, g2, b2);
 
 			// Width plus the spacing column per character is used as an upper bound. The result is
 			// cropped to the real advance, xPos, below; an empty text gives one blank column, as a
@@ -426,18 +426,18 @@ namespace EvriNor.ConfigProvider {
 		private uint cacheSecondaryColor = 0;
 
 		public Bitmap toBitmap(uint PrimaryColor = 0xFFFFFFFF, uint SecondaryColor = 0xFF000000) {
-			bool cacheMiss = true;
+			bool cacheHit = true;
 
 			if (cacheBitmap == null)
-				cacheMiss = false;
+				cacheHit = false;
 
 			if (cachePrimaryColor != PrimaryColor)
-				cacheMiss = false;
+				cacheHit = false;
 
 			if (cacheSecondaryColor != SecondaryColor)
-				cacheMiss = false;
+				cacheHit = false;
 
-			if (cacheMiss)
+			if (cacheHit)
 				return new Bitmap(cacheBitmap);
 
 			if (Type == AssetType.Image24Bit) {
@@ -514,17 +514,17 @@ namespace EvriNor.ConfigProvider {
 				int bitPosition = 7;
 				
 				// Extract colors from parameters (ARGB format)
-				byte r1 = (byte)((PrimaryColor >> 24) & 0xFF);
-				byte g1 = (byte)((PrimaryColor >> 16) & 0xFF);
-				byte b1 = (byte)((PrimaryColor >> 8) & 0xFF);
-				byte a1 = (byte)((PrimaryColor >> 0) & 0xFF);
-				Color primary = Color.FromArgb(r1, g1, b1, a1);
+				byte a1 = (byte)((PrimaryColor >> 24) & 0xFF);
+				byte r1 = (byte)((PrimaryColor >> 16) & 0xFF);
+				byte g1 = (byte)((PrimaryColor >> 8) & 0xFF);
+				byte b1 = (byte)((PrimaryColor >> 0) & 0xFF);
+				Color primary = Color.FromArgb(a1, r1, g1, b1);
 
-				byte r2 = (byte)((SecondaryColor >> 24) & 0xFF);
-				byte g2 = (byte)((SecondaryColor >> 16) & 0xFF);
-				byte b2 = (byte)((SecondaryColor >> 8) & 0xFF);
-				byte a2 = (byte)((SecondaryColor >> 0) & 0xFF);
-				Color secondary = Color.FromArgb(r2, g2, b2, a2);
+				byte a2 = (byte)((SecondaryColor >> 24) & 0xFF);
+				byte r2 = (byte)((SecondaryColor >> 16) & 0xFF);
+				byte g2 = (byte)((SecondaryColor >> 8) & 0xFF);
+				byte b2 = (byte)((SecondaryColor >> 0) & 0xFF);
+				Color secondary = Color.FromArgb(a2, r2, g2, b2);
 				
 				for (int y = 0; y < Height; y++) {
 					for (int x = 0; x < Width; x++) {
@@ -551,18 +551,18 @@ namespace EvriNor.ConfigProvider {
 			if (Type == AssetType.AsciiFont) {
 				// Fixed sample text used to preview a font, mixing capitals, lower case, digits,
 				// punctuation and spaces.
-				string text = "ABC" + (char)32 + "efg" + (char)32 + "123" + (char)32 + "!?+-.!";
+				string text = "ABC efg 123 !?+-.!";
 
 				// Each glyph takes up to Width plus its spacing column.
 				Bitmap tempBitmap = new Bitmap((Width + 1) * text.Length, Height);
 
 				Graphics gfx = Graphics.FromImage(tempBitmap);
 
-				byte r2 = (byte)((SecondaryColor >> 24) & 0xFF);
-				byte g2 = (byte)((SecondaryColor >> 16) & 0xFF);
-				byte b2 = (byte)((SecondaryColor >> 8) & 0xFF);
-				byte a2 = (byte)((SecondaryColor >> 0) & 0xFF);
-				Color secondary = Color.FromArgb(r2, g2, b2, a2);
+				byte a2 = (byte)((SecondaryColor >> 24) & 0xFF);
+				byte r2 = (byte)((SecondaryColor >> 16) & 0xFF);
+				byte g2 = (byte)((SecondaryColor >> 8) & 0xFF);
+				byte b2 = (byte)((SecondaryColor >> 0) & 0xFF);
+				Color secondary = Color.FromArgb(a2, r2, g2, b2);
 				
 				gfx.Clear(secondary);
 

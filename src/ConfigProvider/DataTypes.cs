@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
-using static EvriNor.ConfigProvider.DataTypes;
 
 namespace EvriNor.ConfigProvider
 {
@@ -299,19 +298,19 @@ namespace EvriNor.ConfigProvider
                     return false;
                 }
 
-                string tmp = getStringFromConfig(data, ref pos);
-                string[] sp = tmp.Split('$');
+                string stored = getStringFromConfig(data, ref pos);
+                string[] parts = stored.Split('$');
 
-                if (sp.Length == 4)
+                if (parts.Length == 4)
                 {
-                    Name = sp[0];
-                    pageName = sp[1];
-                    xPos = (short)Convert.ToUInt16(sp[2], 16);
-                    yPos = (short)Convert.ToUInt16(sp[3], 16);
+                    Name = parts[0];
+                    pageName = parts[1];
+                    xPos = (short)Convert.ToUInt16(parts[2], 16);
+                    yPos = (short)Convert.ToUInt16(parts[3], 16);
                 }
                 else
                 {
-                    Name = tmp;
+                    Name = stored;
                 }
 
                 errorText = "";
@@ -321,18 +320,18 @@ namespace EvriNor.ConfigProvider
             public override bool getBytes(ref List<byte> data, out string errorText)
             {
                 data.AddRange(TYPE_CHANNEL_NAMES_0001_START);
-                string tmp = Name;
+                string stored = Name;
 
                 if (xPos != 0 || yPos != 0 || pageName.Length > 0)
                 {
-                    tmp = tmp + "$" + pageName + "$" + ((UInt16)xPos).ToString("X4") + "$" + ((UInt16)yPos).ToString("X4");
+                    stored = stored + "$" + pageName + "$" + ((UInt16)xPos).ToString("X4") + "$" + ((UInt16)yPos).ToString("X4");
                 }
-                if (tmp.Length > 255)
+                if (stored.Length > 255)
                 {
                     errorText = "Name too long: " + Name;
                     return false;
                 }
-                data.AddRange(getConfigString(tmp));
+                data.AddRange(getConfigString(stored));
 
                 errorText = "";
                 return true;
@@ -527,12 +526,12 @@ namespace EvriNor.ConfigProvider
                 List<string> options = new List<string>();
                 foreach (GeneralPurposeSettings_0001 setting in cfg.Data.General_Purpose_Settings_0001)
                 {
-                    string[] tmp = setting.Name.Split('.');
-                    if (tmp.Length == 2)
+                    string[] parts = setting.Name.Split('.');
+                    if (parts.Length == 2)
                     {
-                        if (!options.Contains(tmp[0]))
+                        if (!options.Contains(parts[0]))
                         {
-                            options.Add(tmp[0]);
+                            options.Add(parts[0]);
                         }
                     }
                 }
@@ -610,12 +609,12 @@ namespace EvriNor.ConfigProvider
 
             public override string ToString()
             {
-                string[] spl = NameSpace.Split('.');
-                if (spl.Length < 2)
+                string[] parts = NameSpace.Split('.');
+                if (parts.Length < 2)
                 {
                     return "Error NAMESPACE";
                 }
-                return spl[1];
+                return parts[1];
             }
 
             public void getBytes(ref List<byte> data, bool export = false)
@@ -632,8 +631,7 @@ namespace EvriNor.ConfigProvider
 
                 if (export)
                 {
-                    byte cnt = (byte)(Channels.Length);
-                    data.Add(cnt);
+                    data.Add((byte)Channels.Length);
                 }
 
                 foreach (var channel in Channels)
@@ -807,8 +805,7 @@ namespace EvriNor.ConfigProvider
                 List<byte> data = new List<byte>();
 
                 data.AddRange(CANFILE_START);
-                byte[] sizeArray = new byte[4];
-                data.AddRange(sizeArray);
+                data.AddRange(new byte[4]); //Size
                 data.Add(1);    //File Version 0.0-255.0
                 data.Add(0);
                 data.Add(0); //Count of CanIDs
@@ -824,11 +821,11 @@ namespace EvriNor.ConfigProvider
                 }
                 data.AddRange(new byte[] { 0xff, 0xff, 0xff, 0xff });
 
-                byte[] tmpSize = BitConverter.GetBytes(Convert.ToUInt32(data.Count));
-                data[3] = tmpSize[0];
-                data[4] = tmpSize[1];
-                data[5] = tmpSize[2];
-                data[6] = tmpSize[3];
+                byte[] sizeBytes = BitConverter.GetBytes(Convert.ToUInt32(data.Count));
+                data[3] = sizeBytes[0];
+                data[4] = sizeBytes[1];
+                data[5] = sizeBytes[2];
+                data[6] = sizeBytes[3];
                 data[9] = count;
 
                 using (var ms = new MemoryStream())
@@ -900,15 +897,15 @@ namespace EvriNor.ConfigProvider
                 {
                     if (frame.Send > 0)
                     {
-                        int count = 1;
+                        int row = 1;
                         foreach (RxTxChannel_0001 chan in frame.Channels)
                         {
                             if (chan.Channel == channel)
                             {
                                 chan.Channel = 0;
-                                info = info + "\n CAN: " + frame.NameSpace + " Row: " + count.ToString();
+                                info = info + "\n CAN: " + frame.NameSpace + " Row: " + row.ToString();
                             }
-                            count++;
+                            row++;
                         }
                     }
                 }
@@ -951,10 +948,8 @@ namespace EvriNor.ConfigProvider
                 data.AddRange(BitConverter.GetBytes(InputChannel));
                 data.AddRange(BitConverter.GetBytes(OutputChannel));
                 data.Add(SnapToGrid);
-                int counter = 0;
                 foreach (float val in InputValues)
                 {
-                    counter++;
                     data.AddRange(BitConverter.GetBytes(val));
                 }
                 foreach (float val in OutputValues)
@@ -987,10 +982,10 @@ namespace EvriNor.ConfigProvider
                     {
                         return;
                     }
-                    using (Stream canStream = entry.Open())
+                    using (Stream entryStream = entry.Open())
                     using (MemoryStream memoryStream = new MemoryStream())
                     {
-                        canStream.CopyTo(memoryStream);
+                        entryStream.CopyTo(memoryStream);
                         fileData = memoryStream.ToArray();
                     }
                 }
@@ -1023,13 +1018,13 @@ namespace EvriNor.ConfigProvider
                 Name = getStringFromConfig(fileData, ref pos);
                 SnapToGrid = getConfigByte(fileData, ref pos);
 
-                int overloadCounter = 0;
+                int skippedCount = 0;
 
                 for (int i = 0; i < count; i++)
                 {
                     if (i >= InputValues.Length)
                     {
-                        overloadCounter++;
+                        skippedCount++;
                         getConfigFloat(fileData, ref pos);
                         getConfigFloat(fileData, ref pos);
                         continue;
@@ -1038,9 +1033,9 @@ namespace EvriNor.ConfigProvider
                     OutputValues[i] = getConfigFloat(fileData, ref pos);
                 }
 
-                if (overloadCounter > 0)
+                if (skippedCount > 0)
                 {
-                    System.Windows.Forms.MessageBox.Show("Skipped " + overloadCounter.ToString() + " values, because the map is full!", "MAP Import", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                    System.Windows.Forms.MessageBox.Show("Skipped " + skippedCount.ToString() + " values, because the map is full!", "MAP Import", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
                 }
             }
 
@@ -1049,8 +1044,7 @@ namespace EvriNor.ConfigProvider
                 List<byte> data = new List<byte>();
 
                 data.AddRange(MAP2DFILE_START);
-                byte[] sizeArray = new byte[4];
-                data.AddRange(sizeArray);
+                data.AddRange(new byte[4]); //Size
                 data.Add(1);    //File Version 0.0-255.0
                 data.Add(0);
                 data.Add(0); //Count of Values
@@ -1062,19 +1056,17 @@ namespace EvriNor.ConfigProvider
 
                 for (int i = 0; i < InputValues.Length; i++)
                 {
-                    {
-                        data.AddRange(BitConverter.GetBytes(InputValues[i]));
-                        data.AddRange(BitConverter.GetBytes(OutputValues[i]));
-                        count++;
-                    }
+                    data.AddRange(BitConverter.GetBytes(InputValues[i]));
+                    data.AddRange(BitConverter.GetBytes(OutputValues[i]));
+                    count++;
                 }
                 data.AddRange(new byte[] { 0xff, 0xff, 0xff, 0xff });
 
-                byte[] tmpSize = BitConverter.GetBytes(Convert.ToUInt32(data.Count));
-                data[3] = tmpSize[0];
-                data[4] = tmpSize[1];
-                data[5] = tmpSize[2];
-                data[6] = tmpSize[3];
+                byte[] sizeBytes = BitConverter.GetBytes(Convert.ToUInt32(data.Count));
+                data[3] = sizeBytes[0];
+                data[4] = sizeBytes[1];
+                data[5] = sizeBytes[2];
+                data[6] = sizeBytes[3];
                 data[9] = count;
 
                 using (var ms = new MemoryStream())
