@@ -221,7 +221,7 @@ namespace EvriNor
             selectDevice();
             tab.RefreshTab(true);
             // UInt32.MaxValue: the device holds no configuration or did not report its checksum.
-            if (device.localConfig != null && conn.ConfigCRC != UInt32.MaxValue && conn.ConfigCRC != device.localConfig.getChecksumm()
+            if (device.localConfig != null && conn.ConfigCRC != UInt32.MaxValue && conn.ConfigCRC != device.localConfig.getChecksum()
                 && MessageBox.Show("The device holds another configuration than this tab. Read the device's configuration?", "Connect", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
                 readConfig_Click(this, EventArgs.Empty);

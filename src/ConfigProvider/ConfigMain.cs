@@ -61,9 +61,9 @@ namespace EvriNor.ConfigProvider
                 IncludeFields = true,
                 ReferenceHandler = ReferenceHandler.IgnoreCycles
             };
-            string orginal = JsonSerializer.Serialize(this, options);
-            string other_ = JsonSerializer.Serialize(other, options);
-            return (orginal != other_);
+            string original = JsonSerializer.Serialize(this, options);
+            string otherJson = JsonSerializer.Serialize(other, options);
+            return original != otherJson;
         }
 
         public bool hasPassword()
@@ -203,18 +203,15 @@ namespace EvriNor.ConfigProvider
         }
         private InstanceStruct[] getAllDataInstances()
         {
-            List<InstanceStruct> tempData = new List<InstanceStruct>();
+            List<InstanceStruct> instances = new List<InstanceStruct>();
             var properties = typeof(ConfigDataStruct).GetProperties();
             foreach (var prop in properties)
             {
-                var temp = prop.GetValue(Data);
-                if (temp != null)
+                var value = prop.GetValue(Data);
+                if (value != null)
                 {
                     var array = prop.PropertyType.IsArray
-                        ? (Array?)temp
-                        : null;
-                    var single = !prop.PropertyType.IsArray
-                        ? temp
+                        ? (Array?)value
                         : null;
                     //Array
                     if (array != null)
@@ -225,7 +222,7 @@ namespace EvriNor.ConfigProvider
                             {
                                 if (instance != null)
                                 {
-                                    tempData.Add(new InstanceStruct() { Instance = instance, Name = prop.Name });
+                                    instances.Add(new InstanceStruct() { Instance = instance, Name = prop.Name });
                                 }
                             }
                         }
@@ -235,23 +232,22 @@ namespace EvriNor.ConfigProvider
                     {
                         if (typeof(DataTypes.DataMain).IsAssignableFrom(prop.PropertyType))
                         {
-                            DataTypes.DataMain? asset = (DataTypes.DataMain?)temp;
-                            if (asset != null)
+                            DataTypes.DataMain? instance = (DataTypes.DataMain?)value;
+                            if (instance != null)
                             {
-                                tempData.Add(new InstanceStruct() { Instance = asset, Name = prop.Name });
+                                instances.Add(new InstanceStruct() { Instance = instance, Name = prop.Name });
                             }
                         }
                     }
                 }
             }
-            return tempData.ToArray();
+            return instances.ToArray();
         }
 
         public bool channelsCleared(UInt16[] channels)
         {
             string cleared = "";
-            var tempData = getAllDataInstances();
-            foreach (var instance in tempData)
+            foreach (var instance in getAllDataInstances())
             {
                 foreach (UInt16 channel in channels)
                 {
@@ -268,8 +264,7 @@ namespace EvriNor.ConfigProvider
         public bool assetRemoved(UInt16 assetId)
         {
             string cleared = "";
-            var tempData = getAllDataInstances();
-            foreach (var instance in tempData)
+            foreach (var instance in getAllDataInstances())
             {
                 instance.Instance.assetRemoved(assetId, ref cleared);
             }
@@ -283,8 +278,7 @@ namespace EvriNor.ConfigProvider
         public bool channelCleared(UInt16 channel)
         {
             string cleared = "";
-            var tempData = getAllDataInstances();
-            foreach (var instance in tempData)
+            foreach (var instance in getAllDataInstances())
             {
                 instance.Instance.channelCleared(channel, ref cleared);
             }
@@ -299,8 +293,7 @@ namespace EvriNor.ConfigProvider
         {
             int pos = startPos;
             int j = 0;
-            var tempData = getAllDataInstances();
-            foreach (var instance in tempData)
+            foreach (var instance in getAllDataInstances())
             {
                 if (!instance.Instance.setBytes(bytes, ref pos, out errorText, config, j))
                 {
@@ -318,11 +311,10 @@ namespace EvriNor.ConfigProvider
             return true;
         }
 
-        public UInt32 getChecksumm()
+        public UInt32 getChecksum()
         {
             List<byte> data = new List<byte>();
-            string errorText = "";
-            if(!getBytes(ref data, out errorText))
+            if(!getBytes(ref data, out _))
             {
                 return UInt32.MaxValue;
             }
@@ -335,7 +327,7 @@ namespace EvriNor.ConfigProvider
             while(length > 0)
             {
                 UInt32 chunk = (length > 2000) ? 2000U : length;
-                sum = (((sum << 1) ^ Program.deviceProtocol.CalculateCRC32(dat, (int)p, (int)chunk)));
+                sum = (sum << 1) ^ Program.deviceProtocol.CalculateCRC32(dat, (int)p, (int)chunk);
                 p += chunk;
                 length -= chunk;
             }
@@ -350,14 +342,12 @@ namespace EvriNor.ConfigProvider
                 FunctionTypes.FunctionTypeMain_0001.sortFunctions(Data.Functions_0001!);
             }
             data.AddRange(CONFIG_START);
-            byte[] dummySize = { (byte)0, (byte)0, (byte)0, (byte)0 };
+            byte[] dummySize = { 0, 0, 0, 0 };
             data.AddRange(dummySize);
-            byte[] dummyVer = BitConverter.GetBytes(getVersion());
-            data.AddRange(dummyVer);
+            data.AddRange(BitConverter.GetBytes(getVersion()));
             data.AddRange(DataTypes.getConfigString(getName()));
 
-            var tempData = getAllDataInstances();
-            foreach (var instance in tempData)
+            foreach (var instance in getAllDataInstances())
             {
                 if (instance.Instance != null)
                 {
@@ -369,7 +359,7 @@ namespace EvriNor.ConfigProvider
                 }
             }
 
-            data.AddRange(new byte[] { (byte)0xFF, (byte)0xFF, (byte)0xFF, (byte)0xFF });
+            data.AddRange(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF });
 
             byte[] len = BitConverter.GetBytes(Convert.ToUInt32(data.Count));
             data[3] = len[0];
@@ -405,7 +395,7 @@ namespace EvriNor.ConfigProvider
             UInt16 configVer = BitConverter.ToUInt16(data, 7);
             byte configNameLength = data[9];
 
-            ConfigMain? newConfig = getConfigByName(System.Text.Encoding.ASCII.GetString(data, 10, (int)configNameLength) + " Ver: " + configVer.ToString("X4"));
+            ConfigMain? newConfig = getConfigByName(System.Text.Encoding.ASCII.GetString(data, 10, configNameLength) + " Ver: " + configVer.ToString("X4"));
             if (newConfig == null)
             {
                 return (null, false, "Device not compatible, check for new version.");
@@ -548,10 +538,10 @@ namespace EvriNor.ConfigProvider
                     }
                     if (nameParts[0] == configName && nameParts[1] == parts[^1])
                     {
-                        var returnValue = assembly.GetType(type.FullName!);
-                        if(returnValue != null)
+                        var deviceType = assembly.GetType(type.FullName!);
+                        if(deviceType != null)
                         {
-                            return Activator.CreateInstance(returnValue) as ConfigMain;
+                            return Activator.CreateInstance(deviceType) as ConfigMain;
                         }
                         else
                         {

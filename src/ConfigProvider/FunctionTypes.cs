@@ -96,7 +96,7 @@ namespace EvriNor.ConfigProvider
             /// </summary>
             public virtual ushort getMinimumDraraTecOsVersion()
             {
-                return 65535;
+                return ushort.MaxValue;
             }
 
             public virtual UInt16 getType()
@@ -212,7 +212,7 @@ namespace EvriNor.ConfigProvider
                 for (int i = 0; i < 8; i++)
                 {
                     newEntity.Inputs[i] = new InOutChannelOrValue_0001();
-                    newEntity.Inputs[i].Type = (InOutType_0001)getConfigByte(data, ref pos); ;
+                    newEntity.Inputs[i].Type = (InOutType_0001)getConfigByte(data, ref pos);
                     newEntity.Inputs[i].Value = getConfigFloat(data, ref pos);
                 }
 
@@ -232,19 +232,19 @@ namespace EvriNor.ConfigProvider
             /// </summary>
             public override bool channelCleared(ushort channel, ref string info)
             {
-                foreach (InOutChannelOrValue_0001 function in Inputs)
+                foreach (InOutChannelOrValue_0001 input in Inputs)
                 {
-                    if (function != null)
+                    if (input != null)
                     {
-                        if (function.Type == InOutType_0001.Cannel)
+                        if (input.Type == InOutType_0001.Cannel)
                         {
                             // Channel 0 means unassigned, so zero values are never matched.
-                            if (function.Value > 0)
+                            if (input.Value > 0)
                             {
-                                if (function.Value == channel)
+                                if (input.Value == channel)
                                 {
                                     info += "\n Function: " + ToString();
-                                    function.Value = 0;
+                                    input.Value = 0;
                                 }
                             }
                         }
@@ -309,17 +309,17 @@ namespace EvriNor.ConfigProvider
                 }
                 else
                 {
-                    // Fractional part is taken against the truncated value, so 12.7778 gives d ≈
-                    // 0.7778 while u keeps the whole number 12 for display.
-                    ulong u = (ulong)io.Value;
-                    float d = io.Value - (uint)io.Value;
+                    // Fractional part is taken against the truncated value, so 12.7778 gives fraction
+                    // ≈ 0.7778 while whole keeps the whole number 12 for display.
+                    ulong whole = (ulong)io.Value;
+                    float fraction = io.Value - (uint)io.Value;
                     // A fixed value whose fraction is within ±0.0005 of 0.7778 is shown as a
                     // colour; the integer part is read as RGB565. Any other fraction is shown as a
                     // plain number.
-                    var diff = d - 0.7778f;
+                    var diff = fraction - 0.7778f;
                     if (diff < 0.0005 && diff > -0.0005)
                     {
-                        text = "Color: " + u;
+                        text = "Color: " + whole;
                         col = FromRgb565((ushort)io.Value);
                     }
                     else
@@ -393,7 +393,7 @@ namespace EvriNor.ConfigProvider
                 grid.Add(dataGridRow);
             }
 
-            public void inputTimeClicked(bool trueOrFalse, string value)
+            public void inputTimeClicked(bool isTrueTime, string value)
             {
                 // Parsing as int before range checks lets values above 65535 be rejected instead
                 // of wrapping in the ushort cast.
@@ -404,12 +404,12 @@ namespace EvriNor.ConfigProvider
                         System.Windows.Forms.MessageBox.Show("Please enter a positive number", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                         return;
                     }
-                    if (intValue > 65535)
+                    if (intValue > ushort.MaxValue)
                     {
                         System.Windows.Forms.MessageBox.Show("Please enter a number smaller than 65536", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
                         return;
                     }
-                    if (trueOrFalse)
+                    if (isTrueTime)
                         TrueTime = (ushort)intValue;
                     else
                         FalseTime = (ushort)intValue;
@@ -418,7 +418,7 @@ namespace EvriNor.ConfigProvider
                     System.Windows.Forms.MessageBox.Show("Please enter a valid number", "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
 
-            public void addTimeToGrid(List<System.Windows.Forms.DataGridViewRow> grid, string text, bool trueOrFalseTime)
+            public void addTimeToGrid(List<System.Windows.Forms.DataGridViewRow> grid, string text, bool isTrueTime)
             {
                 System.Windows.Forms.DataGridViewRow dataGridRow = new System.Windows.Forms.DataGridViewRow();
                 dataGridRow.Cells.Add(
@@ -429,10 +429,10 @@ namespace EvriNor.ConfigProvider
 
                 System.Windows.Forms.DataGridViewTextBoxCell textCell = new System.Windows.Forms.DataGridViewTextBoxCell
                 {
-                    Value = trueOrFalseTime ? TrueTime.ToString() : FalseTime.ToString()
+                    Value = isTrueTime ? TrueTime.ToString() : FalseTime.ToString()
                 };
                 // Reads the cell value at the time the action runs, not when the row is built.
-                textCell.Tag = new Action(() => inputTimeClicked(trueOrFalseTime, textCell.Value.ToString()));
+                textCell.Tag = new Action(() => inputTimeClicked(isTrueTime, textCell.Value.ToString()));
 
                 dataGridRow.Cells.Add(textCell);
                 grid.Add(dataGridRow);
@@ -458,7 +458,7 @@ namespace EvriNor.ConfigProvider
 
                 // Sort key: functions with an output come first by channel number; those without
                 // one (channel 0) get int.MaxValue and go last.
-                int hm(FunctionTypeMain_0001 f)
+                int sortKey(FunctionTypeMain_0001 f)
                 {
                     return f.OutputChannel > 0 ? f.OutputChannel : int.MaxValue;
                 }
@@ -502,9 +502,7 @@ namespace EvriNor.ConfigProvider
                 //  2) Funktionen ohne Ausgang
                 var comparer = Comparer<FunctionTypeMain_0001>.Create((a, b) =>
                 {
-                    int ha = hm(a);
-                    int hb = hm(b);
-                    int cmp = ha.CompareTo(hb);
+                    int cmp = sortKey(a).CompareTo(sortKey(b));
                     if (cmp != 0)
                         return cmp;
                     // Tie-Breaker: Referenzvergleich über HashCode
@@ -554,12 +552,12 @@ namespace EvriNor.ConfigProvider
                     RemoveNode(node);
                 }
 
-                // 4. Falls noch Knoten übrig sind (Zyklen), wird jeweils der nach hm(f)
+                // 4. Falls noch Knoten übrig sind (Zyklen), wird jeweils der nach sortKey(f)
                 // kleinste Knoten entfernt und danach die frei gewordenen Knoten abgearbeitet.
                 while (remaining.Count > 0)
                 {
                     var next = remaining
-                        .OrderBy(hm)
+                        .OrderBy(sortKey)
                         .ThenBy(RuntimeHelpers.GetHashCode)
                         .First();
                     RemoveNode(next);
@@ -622,8 +620,7 @@ namespace EvriNor.ConfigProvider
 
             public override string ToString()
             {
-                string op = ops[SubType];
-                return Channel_Names_0001.getChannelName(OutputChannel) + " = " + getIOstring(Inputs[0], out var _) + " " + op.Substring(0, 2) + " " + getIOstring(Inputs[1], out var _);
+                return Channel_Names_0001.getChannelName(OutputChannel) + " = " + getIOstring(Inputs[0], out var _) + " " + ops[SubType].Substring(0, 2) + " " + getIOstring(Inputs[1], out var _);
             }
             public override UInt16 getMinimumDraraTecOsVersion()
             {
@@ -692,8 +689,7 @@ namespace EvriNor.ConfigProvider
 
             public override string ToString()
             {
-                string op = ops[SubType];
-                return Channel_Names_0001.getChannelName(OutputChannel) + " = " + getIOstring(Inputs[0], out var _) + " " + op.Substring(0, 2) + " " + getIOstring(Inputs[1], out var _);
+                return Channel_Names_0001.getChannelName(OutputChannel) + " = " + getIOstring(Inputs[0], out var _) + " " + ops[SubType].Substring(0, 2) + " " + getIOstring(Inputs[1], out var _);
             }
             public override UInt16 getMinimumDraraTecOsVersion()
             {

@@ -335,7 +335,7 @@ namespace DeviceSimulator
         }
 
         /// <summary>
-        /// As ConfigMain.getChecksumm: shift left and xor the CRC-32 of each 2000-byte chunk.
+        /// As ConfigMain.getChecksum: shift left and xor the CRC-32 of each 2000-byte chunk.
         /// </summary>
         private static uint checksum(byte[] image)
         {

@@ -177,10 +177,9 @@ namespace EvriNor.ConfigProvider.Devices
             };
 
             // Create Frames
-            Data.CanBus_0001[0].Frames = new CanFrame_0001[MiniPad_0001.MAX_CANFRAME_COUNT];
-            // 30 frames with 8 channels each, 240 channel slots; the class-qualified constant is
-            // the same value as the plain one.
-            for (int FrameIndex = 0; FrameIndex < MiniPad_0001.MAX_CANFRAME_COUNT; FrameIndex++)
+            Data.CanBus_0001[0].Frames = new CanFrame_0001[MAX_CANFRAME_COUNT];
+            // 30 frames with 8 channels each, 240 channel slots.
+            for (int FrameIndex = 0; FrameIndex < MAX_CANFRAME_COUNT; FrameIndex++)
             {
                 Data.CanBus_0001[0].Frames[FrameIndex] = new CanFrame_0001();
                 Data.CanBus_0001[0].Frames[FrameIndex].Channels = new RxTxChannel_0001[MAX_CANCHANNELS_IN_FRAME_COUNT];
