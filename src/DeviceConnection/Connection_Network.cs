@@ -28,7 +28,7 @@ namespace EvriNor.DeviceConnection
 		}
 		private class NetScanner
 		{
-			private string IpAdress;
+			private string IpAddress;
 
 			private Action<Connection> _callback;
 
@@ -60,7 +60,7 @@ namespace EvriNor.DeviceConnection
 
 			public NetScanner(string ip, Action<Connection> callback, List<Connection> outList)
 			{
-				IpAdress = ip;
+				IpAddress = ip;
 				_callback = callback;
 				_outList = outList;
 			}
@@ -94,7 +94,7 @@ namespace EvriNor.DeviceConnection
 					}
 					if (rxBuffer[3] == 54)
 						extendedPacket = true;
-					byte checksum = (byte)(0xAC);
+					byte checksum = 0xAC;
 					// Length is little-endian in bytes 3 and 4, so it is 50 or 54 here.
 					ushort Length = (ushort)((rxBuffer[3]) + (rxBuffer[4] << 8));
 					if (rxBuffer.Count < Length)
@@ -114,7 +114,7 @@ namespace EvriNor.DeviceConnection
 					}
 					//Everything seems okay, create Connection and Callback
 					Connection_Network conn = new Connection_Network();
-					conn.IpAdress = this.IpAdress;
+					conn.IpAddress = this.IpAddress;
 					conn.DeviceMac = new byte[4];
 					// Bytes 6 to 9 hold the 4-byte device id used as the duplicate key. Device
 					// fields follow: name at 11 (30 bytes), then the 16-bit versions at 41, 43, 45
@@ -172,7 +172,7 @@ namespace EvriNor.DeviceConnection
 					client = new TcpClient();
 					// Port 5274 carries the TCP ident exchange and the later session. UDP
 					// announcements arrive on 5273.
-					client.Connect(IpAdress, 5274);
+					client.Connect(IpAddress, 5274);
 					stream = client.GetStream();
 					stream.Write(identRequest, 0, identRequest.Length);
 					cts = new CancellationTokenSource();
@@ -222,7 +222,7 @@ namespace EvriNor.DeviceConnection
 
 		private CancellationTokenSource scan_cts;
 
-		public string IpAdress;
+		public string IpAddress;
 
 		private TcpClient client;
 		private NetworkStream stream;
@@ -233,7 +233,7 @@ namespace EvriNor.DeviceConnection
 			try
 			{
 				client = new TcpClient();
-				client.Connect(IpAdress, 5274);
+				client.Connect(IpAddress, 5274);
 				stream = client.GetStream();
 
 				cts = new CancellationTokenSource();
@@ -321,7 +321,7 @@ namespace EvriNor.DeviceConnection
 
 		public override string getPortIdent()
 		{
-			byte[] ipbytes = System.Text.Encoding.ASCII.GetBytes(IpAdress);
+			byte[] ipbytes = System.Text.Encoding.ASCII.GetBytes(IpAddress);
 			ushort checksum = 0;
 			foreach (byte b in ipbytes)
 			{
@@ -371,16 +371,16 @@ namespace EvriNor.DeviceConnection
 							}
 						}
 
-						byte[] valids = [
+						byte[] expectedHeader = [
 							0x53,0x57,0x43,expectedlength,0x00,0x01
 						];
 
-						if (!valids.SequenceEqual(data.AsSpan(0, valids.Length).ToArray()))
+						if (!expectedHeader.SequenceEqual(data.AsSpan(0, expectedHeader.Length).ToArray()))
 						{
 							continue;
 						}
 
-						byte checksum = (byte)(0xAC);
+						byte checksum = 0xAC;
 						for (int i = 0; i < data.Length - 1; i++)//-1 therefore last byte isnt counted intentionally
 						{
 							checksum += data[i];
@@ -412,7 +412,7 @@ namespace EvriNor.DeviceConnection
 							newconn.DraraTecOSVersion = BitConverter.ToUInt16(data, 43);
 							newconn.FirmwareVersion = BitConverter.ToUInt16(data, 45);
 							newconn.ConfigVersion = BitConverter.ToUInt16(data, 47);
-							newconn.IpAdress = result.RemoteEndPoint.Address.ToString();
+							newconn.IpAddress = result.RemoteEndPoint.Address.ToString();
 							if (extendedPacket)
 							{
 								newconn.ConfigCRC = BitConverter.ToUInt32(data, 49);
@@ -423,7 +423,7 @@ namespace EvriNor.DeviceConnection
 							}
 							// An announcement alone is not reported. The device is reported only
 							// after its TCP ident reply arrives through NetScanner.
-							NetScanner scanner = new NetScanner(newconn.IpAdress, callback, outList);
+							NetScanner scanner = new NetScanner(newconn.IpAddress, callback, outList);
 							scanner.startScan();
 							scanners.Add(scanner);
 						}

@@ -62,7 +62,7 @@ namespace EvriNor.DeviceConnection
 			/// </summary>
 			private const byte rxBufferSize = 200;
 
-			private byte[] rxBuffer = new byte[200];
+			private byte[] rxBuffer = new byte[rxBufferSize];
 
 			private byte rxBufferPos;
 
@@ -105,7 +105,7 @@ namespace EvriNor.DeviceConnection
 					if (tryRTS == 0)
 					{
 						tryRTS++;
-						rtsTimer = new System.Threading.Timer(callback =>
+						rtsTimer = new System.Threading.Timer(state =>
 						{
 							// The timer is created only on the first attempt, so at most one
 							// reopen happens.
@@ -168,9 +168,9 @@ namespace EvriNor.DeviceConnection
 					{
 						// Each shift drops one byte and zero-fills the end, costing a full buffer
 						// copy per byte.
-						byte[] temp = new byte[rxBuffer.Length];
-						Array.Copy(rxBuffer, 1, temp, 0, temp.Length - 1);
-						rxBuffer = temp;
+						byte[] shiftedBuffer = new byte[rxBuffer.Length];
+						Array.Copy(rxBuffer, 1, shiftedBuffer, 0, shiftedBuffer.Length - 1);
+						rxBuffer = shiftedBuffer;
 						rxBufferPos--;
 						shifted++;
 					}
@@ -188,7 +188,7 @@ namespace EvriNor.DeviceConnection
 						}
 						extendedPacket = true;
 					}
-					byte checksum = (byte)(0xAC);
+					byte checksum = 0xAC;
 					ushort Length = (ushort)((rxBuffer[3]) + (rxBuffer[4] << 8));
 					// The length field is 50 or 54, so this waits for the CRC variant's extra 4
 					// bytes.
@@ -231,10 +231,10 @@ namespace EvriNor.DeviceConnection
 					rtsTimer?.Dispose();
 					rtsTimer = null;
 					_callback(conn);
-					byte[] temp2 = new byte[rxBuffer.Length];
+					byte[] remainingBuffer = new byte[rxBuffer.Length];
 					// Only 50 bytes are consumed, matching the network parser.
-					Array.Copy(rxBuffer, 50, temp2, 0, temp2.Length - 50);
-					rxBuffer = temp2;
+					Array.Copy(rxBuffer, 50, remainingBuffer, 0, remainingBuffer.Length - 50);
+					rxBuffer = remainingBuffer;
 					if (rxBufferPos >= 50)
 					{
 						rxBufferPos -= 50;
@@ -251,7 +251,7 @@ namespace EvriNor.DeviceConnection
 			}
 		}
 		private SerialPortStream _stream;
-		List<SerialListener> _listener;
+		List<SerialListener> _listeners;
 		public string Portname;
 
 		private bool rtsState;
@@ -362,24 +362,23 @@ namespace EvriNor.DeviceConnection
 
 		public override void startScan(Action<Connection> callback)
 		{
-			string[] portnames;
-			portnames = SerialPortStream.GetPortNames();
-			_listener = new List<SerialListener>();
+			string[] portnames = SerialPortStream.GetPortNames();
+			_listeners = new List<SerialListener>();
 			//Start new listen instance on port
 			foreach (string Port in portnames)
 			{
 				// Each listener opens its port and sends the ident request in its constructor.
-				_listener.Add(new SerialListener(Port, callback));
+				_listeners.Add(new SerialListener(Port, callback));
 			}
 		}
 
 		public override void stopScan()
 		{
-			if (_listener != null)
+			if (_listeners != null)
 			{
-				foreach (var port in _listener)
+				foreach (var listener in _listeners)
 				{
-					port.stop();
+					listener.stop();
 				}
 			}
 		}

@@ -40,7 +40,7 @@ namespace EvriNor.DeviceProtocol
         /// </summary>
         private DateTime _rxTime = DateTime.Now;
         private List<IncomingFrameStruct> _incomingFrames = new List<IncomingFrameStruct>();
-        public uint getProgess() { return progress; }
+        public uint getProgress() { return progress; }
         struct IncomingFrameStruct
         {
             public byte[] MAC;
@@ -116,14 +116,14 @@ namespace EvriNor.DeviceProtocol
                 if (_rxBufferPos == FrameLen)
                 {
                     //check checksumme
-                    byte crc = 0xAC;
+                    byte checksum = 0xAC;
                     // The checksum is an 8-bit sum seeded with 0xAC over every byte except the
                     // last, and it wraps on overflow. writeFrame computes it the same way.
                     for (int i = 0; i < _rxBufferPos - 1; i++)
                     {
-                        crc += _rxBuffer[i];
+                        checksum += _rxBuffer[i];
                     }
-                    if (crc != _rxBuffer[_rxBufferPos - 1])
+                    if (checksum != _rxBuffer[_rxBufferPos - 1])
                     {
                         _rxBufferPos = 0;
                         return;//CRC Fault
@@ -216,7 +216,7 @@ namespace EvriNor.DeviceProtocol
         {
             string errorText = "";
             List<byte> data = new List<byte>();
-            data.AddRange(BitConverter.GetBytes(Convert.ToUInt16(index)));
+            data.AddRange(BitConverter.GetBytes(index));
             if (force)
             {
                 data.AddRange(BitConverter.GetBytes(val));
@@ -250,8 +250,8 @@ namespace EvriNor.DeviceProtocol
             List<float> retVal = new List<float>();
             string errorText = "";
             List<byte> data = new List<byte>();
-            data.AddRange(BitConverter.GetBytes(Convert.ToUInt16(begin)));
-            data.AddRange(BitConverter.GetBytes(Convert.ToUInt16(count)));
+            data.AddRange(BitConverter.GetBytes(begin));
+            data.AddRange(BitConverter.GetBytes(count));
             if (!writeFrame(0x30, data.ToArray(), out errorText, mac))
             {
                 return (false, null, errorText);
@@ -400,7 +400,7 @@ namespace EvriNor.DeviceProtocol
         /// has assets, asset ranges whose CRC matches the device are copied from them instead of
         /// being read.
         /// </summary>
-        public async Task<(bool, string, ConfigMain)> readConfig(byte[] mac, formProgress progressForm, ConfigMain? oldConfig=null, bool skippAssets = false)
+        public async Task<(bool, string, ConfigMain)> readConfig(byte[] mac, formProgress progressForm, ConfigMain? oldConfig=null, bool skipAssets = false)
         {
             string errorText = "";
             List<byte> data = new List<byte>();
@@ -469,9 +469,9 @@ namespace EvriNor.DeviceProtocol
 
             // The lookup key combines the name and the version as four hex digits, e.g. "Name Ver:
             // 0001".
-            string CFGName = cfgName + " Ver: " + cfgVersion.ToString("X4");
+            string configKey = cfgName + " Ver: " + cfgVersion.ToString("X4");
 
-            var newCfg = ConfigMain.getConfigByName(CFGName);
+            var newCfg = ConfigMain.getConfigByName(configKey);
 
             if (newCfg == null)
             {
@@ -500,9 +500,8 @@ namespace EvriNor.DeviceProtocol
                     {
                         return (false, errorText, null);
                     }
-                    var resX = await waitForResponse(0x11, mac, 4000);
-                    res2 = resX;
-                    if (!resX.Item1)
+                    res2 = await waitForResponse(0x11, mac, 4000);
+                    if (!res2.Item1)
                     {
                         blockRetryCount++;
                         continue;
@@ -528,18 +527,18 @@ namespace EvriNor.DeviceProtocol
                 }
                 data.AddRange(res.Item3.Skip(4));
 
-                float maxv = (float)cfgLen;
+                float maxv = cfgLen;
                 float curr = data.Count / maxv;
                 progressForm.setProgress((ushort)(curr * 100));
             }
             //end loop
 
-            if (!newCfg.setBytes(data.ToArray(), newCfg, out errorText,(ushort) (CfgNameLen + 10)))
+            if (!newCfg.setBytes(data.ToArray(), newCfg, out errorText, CfgNameLen + 10))
             {
                 return (false, errorText, null);
             }
 
-            if (skippAssets)
+            if (skipAssets)
             {
                 return (true, errorText, newCfg);
             }
@@ -628,12 +627,12 @@ namespace EvriNor.DeviceProtocol
                         if (oldAssets.Length > data.Count + checkLen)//we can check
                         {
                             uint crcNew = await readAssetCRC32((uint)data.Count, checkLen, mac);
-                            uint crcOld = CalculateCRC32(oldAssets.ToArray(), (int)data.Count, checkLen);
+                            uint crcOld = CalculateCRC32(oldAssets.ToArray(), data.Count, checkLen);
                             if (crcNew == crcOld)
                             {
                                 //Abbbort read
                                 data.AddRange(oldAssets.Skip(data.Count).Take(checkLen)); //copy from existend config
-                                float maxvx = (float)cfgLen;
+                                float maxvx = cfgLen;
                                 float currx = data.Count / maxvx;
                                 progressForm.setProgress((ushort)(currx * 100));
 
@@ -662,9 +661,8 @@ namespace EvriNor.DeviceProtocol
                     {
                         return (false, errorText, null);
                     }
-                    var resX = await waitForResponse(0x13, mac, 4000);
-                    res2 = resX;
-                    if (!resX.Item1)
+                    res2 = await waitForResponse(0x13, mac, 4000);
+                    if (!res2.Item1)
                     {
                         blockRetryCount++;
                         continue;
@@ -688,7 +686,7 @@ namespace EvriNor.DeviceProtocol
                 }
                 data.AddRange(res.Item3.Skip(4));
 
-                float maxv = (float)cfgLen;
+                float maxv = cfgLen;
                 float curr = data.Count / maxv;
                 progressForm.setProgress((ushort)(curr * 100));
             }
@@ -752,7 +750,7 @@ namespace EvriNor.DeviceProtocol
                         ushort checkLen =(ushort) Math.Min(toSendBuffLen * 30, dataAssets.Count - sendBytesAssets);
 
                         uint crcNew= await readAssetCRC32((uint)sendBytesAssets, checkLen, mac);
-                        uint crcOld= CalculateCRC32(dataAssets.ToArray(),(int)sendBytesAssets, checkLen);
+                        uint crcOld= CalculateCRC32(dataAssets.ToArray(),sendBytesAssets, checkLen);
                         if (crcNew==crcOld)
                         {
                             //Abbbort write
@@ -778,7 +776,7 @@ namespace EvriNor.DeviceProtocol
 
                     List<byte> frameDataAssets = new List<byte>();
                     frameDataAssets.AddRange(BitConverter.GetBytes(Convert.ToUInt32(sendBytesAssets)));
-                    frameDataAssets.AddRange(dataAssets.GetRange((int)sendBytesAssets, toSendBuffLen));
+                    frameDataAssets.AddRange(dataAssets.GetRange(sendBytesAssets, toSendBuffLen));
                     if (!writeFrame(0x12, frameDataAssets.ToArray(), out errorText, mac))
                     {
                         return (false, errorText);
@@ -930,12 +928,12 @@ namespace EvriNor.DeviceProtocol
             bytes.AddRange(mac);//mac
             bytes.Add(type);//frametype
             bytes.AddRange(data);//databytes
-            byte crc = 0xAC;
+            byte checksum = 0xAC;
             foreach(byte val in bytes)
             {
-                crc += val;
+                checksum += val;
             }
-            bytes.Add(crc);
+            bytes.Add(checksum);
             return _connection.write(bytes.ToArray(),out errorText);
         }
 
