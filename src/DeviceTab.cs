@@ -117,7 +117,7 @@ namespace EvriNor
                     Array array = (Array)value;
 
                     // Titlenode
-                    TreeNode groupNode = new TreeNode(string.Join(" ", p.Name.Split('_').TakeWhile(s => !char.IsDigit(s.Last())))) { Tag = p.Name }; ;
+                    TreeNode groupNode = new TreeNode(string.Join(" ", p.Name.Split('_').TakeWhile(s => !char.IsDigit(s.Last())))) { Tag = p.Name };
 
                     // Sub Options
                     List<string> options = ((DataMain)array.GetValue(0)).getOptions(_device.localConfig);
@@ -175,8 +175,7 @@ namespace EvriNor
             if (!createNew) return;
 
             // rootnode ausgewählt -> Welcome Form
-            Type classType_frm = typeof(Views.frmStart);
-            _device.activeOption = (Form)Activator.CreateInstance(classType_frm);
+            _device.activeOption = (Form)Activator.CreateInstance(typeof(Views.frmStart));
             // A form must have TopLevel set to false before it can be added to another control's
             // Controls collection.
             _device.activeOption.TopLevel = false;
@@ -210,7 +209,7 @@ namespace EvriNor
             closeOption(false);
 
             // keine Unteroption ausgewählt
-            if (optionTree.SelectedNode.Tag is not string str || str.Length == 0)
+            if (optionTree.SelectedNode.Tag is not string viewName || viewName.Length == 0)
             {
                 closeOption();
                 return;
@@ -218,21 +217,21 @@ namespace EvriNor
                 
 
             // tag sind die Form Parameter
-            Program.helpFile = "EvriNor.HelpFiles." + str + ".rtf"; // Helpfile vom Frame
+            Program.helpFile = "EvriNor.HelpFiles." + viewName + ".rtf"; // Helpfile vom Frame
 
             // Klasse des Hilfsformular für gewählte Option ermitteln per Namen
-            Type? classType_frm = Type.GetType("EvriNor.Views." + str);
+            Type? viewType = Type.GetType("EvriNor.Views." + viewName);
             
-            if(classType_frm == null)
+            if(viewType == null)
             {
-                MessageBox.Show("Could not find view for " + str, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show("Could not find view for " + viewName, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 closeOption();
                 return;
             }
                 
         
 
-            _device.activeOption = (Form)Activator.CreateInstance(classType_frm);
+            _device.activeOption = (Form)Activator.CreateInstance(viewType);
             _device.activeOption.TopLevel = false;
             _device.activeOption.FormBorderStyle = FormBorderStyle.None;
             _device.activeOption.Dock = DockStyle.Fill;

@@ -16,8 +16,8 @@ namespace EvriNor.Views
     /// </summary>
     public class CanBus_0001 : Form
     {
-        Shaper shaper1;
-        Shaper shaper2;
+        Shaper framesShaper;
+        Shaper channelsShaper;
         ConfigProvider.DataTypes.CanBus_0001 bus;
         CanFrame_0001 frame;
         private IContainer components;
@@ -55,8 +55,8 @@ namespace EvriNor.Views
             dataGridView1.CellContentClick += DataGridView1_CellContentClick;
             dataGridView2.CellEndEdit += DataGridView2_CellEndEdit;
             dataGridView2.CellContentClick += DataGridView2_CellContentClick;
-            shaper1 = new Shaper(this, dataGridView1);
-            shaper2 = new Shaper(this, dataGridView2);
+            framesShaper = new Shaper(this, dataGridView1);
+            channelsShaper = new Shaper(this, dataGridView2);
         }
 
         private void ComboBox1_SelectedIndexChanged(object? sender, EventArgs e)

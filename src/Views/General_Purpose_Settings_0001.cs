@@ -42,11 +42,11 @@ namespace EvriNor.Views
             foreach (GeneralPurposeSettings_0001 setting in Program.activeConfig.Data.General_Purpose_Settings_0001)
             {
                 // Names are "<group>.<name>"; only the settings of this form's group are listed.
-                string[] tmp = setting.Name.Split('.');
-                if (tmp.Length != 2 || tmp[0] != Text) { continue; }
+                string[] nameParts = setting.Name.Split('.');
+                if (nameParts.Length != 2 || nameParts[0] != Text) { continue; }
 
                 int index = dataGridView1.Rows.Add();
-                dataGridView1.Rows[index].Cells[0].Value = tmp[1];
+                dataGridView1.Rows[index].Cells[0].Value = nameParts[1];
                 dataGridView1.Rows[index].Tag = setting;
 
                 if (setting.Type == GeneralPurposeSettingsType.Selection)

@@ -105,34 +105,34 @@ namespace EvriNor.Views
                 }
                 else
                 {
-                    ((DataGridViewCheckBoxCell)dataGridView1.Rows[index].Cells[1]).Value = (outVar.Mode == InputsOutputsType.Analog);
+                    dataGridView1.Rows[index].Cells[1].Value = (outVar.Mode == InputsOutputsType.Analog);
                 }
 
                 // Digitize and invert do not apply to an analog output running in analog mode.
                 if (outVar.OutputType == InputsOutputsType.Analog && outVar.Mode == InputsOutputsType.Analog)
                 {
-                    DataGridViewCheckBoxCell cell2 = (DataGridViewCheckBoxCell)dataGridView1.Rows[index].Cells[2];
-                    cell2.FlatStyle = FlatStyle.Flat;
-                    cell2.ReadOnly = true;
-                    cell2.Style.BackColor = Color.LightGray;
-                    cell2.Style.ForeColor = Color.LightGray;
-                    DataGridViewCheckBoxCell cell3 = (DataGridViewCheckBoxCell)dataGridView1.Rows[index].Cells[3];
-                    cell3.FlatStyle = FlatStyle.Flat;
-                    cell3.ReadOnly = true;
-                    cell3.Style.BackColor = Color.LightGray;
-                    cell3.Style.ForeColor = Color.LightGray;
+                    DataGridViewCheckBoxCell digitizeCell = (DataGridViewCheckBoxCell)dataGridView1.Rows[index].Cells[2];
+                    digitizeCell.FlatStyle = FlatStyle.Flat;
+                    digitizeCell.ReadOnly = true;
+                    digitizeCell.Style.BackColor = Color.LightGray;
+                    digitizeCell.Style.ForeColor = Color.LightGray;
+                    DataGridViewCheckBoxCell invertCell = (DataGridViewCheckBoxCell)dataGridView1.Rows[index].Cells[3];
+                    invertCell.FlatStyle = FlatStyle.Flat;
+                    invertCell.ReadOnly = true;
+                    invertCell.Style.BackColor = Color.LightGray;
+                    invertCell.Style.ForeColor = Color.LightGray;
                 }
                 else
                 {
-                    ((DataGridViewCheckBoxCell)dataGridView1.Rows[index].Cells[2]).Value = (outVar.Convert == 1);
-                    ((DataGridViewCheckBoxCell)dataGridView1.Rows[index].Cells[3]).Value = (outVar.Invert == 1);
+                    dataGridView1.Rows[index].Cells[2].Value = (outVar.Convert == 1);
+                    dataGridView1.Rows[index].Cells[3].Value = (outVar.Invert == 1);
                 }
 
                 // The thresholds can only be edited while digitizing is on (Convert > 0).
                 if (outVar.Convert > 0)
                 {
-                    ((DataGridViewTextBoxCell)dataGridView1.Rows[index].Cells[4]).Value = outVar.LowThreshold.ToString();
-                    ((DataGridViewTextBoxCell)dataGridView1.Rows[index].Cells[5]).Value = outVar.HighThreshold.ToString();
+                    dataGridView1.Rows[index].Cells[4].Value = outVar.LowThreshold.ToString();
+                    dataGridView1.Rows[index].Cells[5].Value = outVar.HighThreshold.ToString();
                 }
                 else
                 {
@@ -142,7 +142,7 @@ namespace EvriNor.Views
                     dataGridView1.Rows[index].Cells[5].ReadOnly = true;
                 }
 
-                ((DataGridViewButtonCell)dataGridView1.Rows[index].Cells[6]).Value = DataTypes.Channel_Names_0001.getChannelName(outVar.Channel);
+                dataGridView1.Rows[index].Cells[6].Value = DataTypes.Channel_Names_0001.getChannelName(outVar.Channel);
 
             }
 
@@ -206,7 +206,7 @@ namespace EvriNor.Views
             if (e.ColumnIndex == 6)
             {
                 outVar.Channel = DataTypes.Channel_Names_0001.selectChannel(outVar.Channel, false);
-                ((DataGridViewButtonCell)dataGridView1.Rows[e.RowIndex].Cells[6]).Value = DataTypes.Channel_Names_0001.getChannelName(outVar.Channel);
+                dataGridView1.Rows[e.RowIndex].Cells[6].Value = DataTypes.Channel_Names_0001.getChannelName(outVar.Channel);
             }
 
             // The whole grid is rebuilt so the greyed and read-only cells match the new state.

@@ -34,9 +34,9 @@ namespace EvriNor.Views
             {
                 // A typed comma becomes a dot before parsing with the invariant culture, so "2.5"
                 // and "2,5" are read the same way whatever the current culture.
-                if (float.TryParse(((string)dataGridView1.Rows[e.RowIndex].Cells[4].Value).Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var myval))
+                if (float.TryParse(((string)dataGridView1.Rows[e.RowIndex].Cells[4].Value).Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var threshold))
                 {
-                    output.LowThreshold = myval;
+                    output.LowThreshold = threshold;
                 }
                 else
                 {
@@ -48,9 +48,9 @@ namespace EvriNor.Views
             }
             if (e.ColumnIndex == 5)
             {
-                if (float.TryParse(((string)dataGridView1.Rows[e.RowIndex].Cells[5].Value).Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var myval))
+                if (float.TryParse(((string)dataGridView1.Rows[e.RowIndex].Cells[5].Value).Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var threshold))
                 {
-                    output.HighThreshold = myval;
+                    output.HighThreshold = threshold;
                 }
                 else
                 {
@@ -61,9 +61,9 @@ namespace EvriNor.Views
             }
             if (e.ColumnIndex == 7)
             {
-                if (Int32.TryParse((string)dataGridView1.Rows[e.RowIndex].Cells[7].Value, out var myval))
+                if (Int32.TryParse((string)dataGridView1.Rows[e.RowIndex].Cells[7].Value, out var current))
                 {
-                    if (myval < 1)
+                    if (current < 1)
                     {
                         MessageBox.Show("Current must be > 0", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         dataGridView1.Rows[e.RowIndex].Cells[7].Value = output.SetCurrent.ToString();
@@ -72,13 +72,13 @@ namespace EvriNor.Views
                     }
                     // The upper bound comes from each output's own MaxCurrent. Values from 1 up to
                     // and including MaxCurrent are accepted.
-                    if (myval > output.MaxCurrent)
+                    if (current > output.MaxCurrent)
                     {
                         MessageBox.Show("Current must be < " + output.MaxCurrent, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         dataGridView1.Rows[e.RowIndex].Cells[7].Value = output.SetCurrent.ToString();
                         return;
                     }
-                    output.SetCurrent = myval;
+                    output.SetCurrent = current;
                 }
                 else
                 {
@@ -89,23 +89,23 @@ namespace EvriNor.Views
             }
             if (e.ColumnIndex == 8)
             {
-                if (Int32.TryParse((string)dataGridView1.Rows[e.RowIndex].Cells[8].Value, out var myval))
+                if (Int32.TryParse((string)dataGridView1.Rows[e.RowIndex].Cells[8].Value, out var retries))
                 {
-                    if (myval < 0)
+                    if (retries < 0)
                     {
                         MessageBox.Show("Current must be > 0", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         dataGridView1.Rows[e.RowIndex].Cells[8].Value = output.Retrys.ToString();
                         return;
                     }
-                    if (myval > 20)
+                    if (retries > 20)
                     {
                         MessageBox.Show("Current must be < 20", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         dataGridView1.Rows[e.RowIndex].Cells[8].Value = output.Retrys.ToString();
                         return;
                     }
-                    // The range check above limits myval to 0..20, so the byte cast cannot
+                    // The range check above limits retries to 0..20, so the byte cast cannot
                     // overflow.
-                    output.Retrys = (byte)myval;
+                    output.Retrys = (byte)retries;
                 }
                 else
                 {
@@ -139,35 +139,35 @@ namespace EvriNor.Views
                 else
                 {
 
-                    ((DataGridViewCheckBoxCell)dataGridView1.Rows[n].Cells[1]).Value = output.Mode == InputsOutputsType.Analog;
+                    dataGridView1.Rows[n].Cells[1].Value = output.Mode == InputsOutputsType.Analog;
                 }
 
                 // For an analog output in analog mode, Digitize and Invert do not apply, so both
                 // check boxes are locked and greyed.
                 if (output.OutputType == InputsOutputsType.Analog && output.Mode == InputsOutputsType.Analog)
                 {
-                    DataGridViewCheckBoxCell cell = (DataGridViewCheckBoxCell)dataGridView1.Rows[n].Cells[2];
-                    cell.FlatStyle = FlatStyle.Flat;
-                    cell.ReadOnly = true;
-                    cell.Style.BackColor = Color.LightGray;
-                    cell.Style.ForeColor = Color.LightGray;
-                    DataGridViewCheckBoxCell cell2 = (DataGridViewCheckBoxCell)dataGridView1.Rows[n].Cells[3];
-                    cell2.FlatStyle = FlatStyle.Flat;
-                    cell2.ReadOnly = true;
-                    cell2.Style.BackColor = Color.LightGray;
-                    cell2.Style.ForeColor = Color.LightGray;
+                    DataGridViewCheckBoxCell digitizeCell = (DataGridViewCheckBoxCell)dataGridView1.Rows[n].Cells[2];
+                    digitizeCell.FlatStyle = FlatStyle.Flat;
+                    digitizeCell.ReadOnly = true;
+                    digitizeCell.Style.BackColor = Color.LightGray;
+                    digitizeCell.Style.ForeColor = Color.LightGray;
+                    DataGridViewCheckBoxCell invertCell = (DataGridViewCheckBoxCell)dataGridView1.Rows[n].Cells[3];
+                    invertCell.FlatStyle = FlatStyle.Flat;
+                    invertCell.ReadOnly = true;
+                    invertCell.Style.BackColor = Color.LightGray;
+                    invertCell.Style.ForeColor = Color.LightGray;
                 }
                 else
                 {
-                    ((DataGridViewCheckBoxCell)dataGridView1.Rows[n].Cells[2]).Value = output.Convert == 1;
-                    ((DataGridViewCheckBoxCell)dataGridView1.Rows[n].Cells[3]).Value = output.Invert == 1;
+                    dataGridView1.Rows[n].Cells[2].Value = output.Convert == 1;
+                    dataGridView1.Rows[n].Cells[3].Value = output.Invert == 1;
                 }
                 // The thresholds are filled and editable only while Convert is non-zero. Otherwise
                 // the cells stay empty and read-only.
                 if (output.Convert > 0)
                 {
-                    ((DataGridViewTextBoxCell)dataGridView1.Rows[n].Cells[4]).Value = output.LowThreshold.ToString();
-                    ((DataGridViewTextBoxCell)dataGridView1.Rows[n].Cells[5]).Value = output.HighThreshold.ToString();
+                    dataGridView1.Rows[n].Cells[4].Value = output.LowThreshold.ToString();
+                    dataGridView1.Rows[n].Cells[5].Value = output.HighThreshold.ToString();
                 }
                 else
                 {
@@ -178,11 +178,11 @@ namespace EvriNor.Views
                     dataGridView1.Rows[n].Cells[5].Style.BackColor = Color.LightGray;
                     dataGridView1.Rows[n].Cells[5].ReadOnly = true;
                 }
-                ((DataGridViewButtonCell)dataGridView1.Rows[n].Cells[6]).Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.Channel);
+                dataGridView1.Rows[n].Cells[6].Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.Channel);
                 dataGridView1.Rows[n].Cells[7].Value = output.SetCurrent.ToString();
                 dataGridView1.Rows[n].Cells[8].Value = output.Retrys.ToString();
-                ((DataGridViewButtonCell)dataGridView1.Rows[n].Cells[9]).Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.CurrentChannel);
-                ((DataGridViewButtonCell)dataGridView1.Rows[n].Cells[10]).Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.StateChannel);
+                dataGridView1.Rows[n].Cells[9].Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.CurrentChannel);
+                dataGridView1.Rows[n].Cells[10].Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.StateChannel);
             }
         }
 
@@ -247,19 +247,19 @@ namespace EvriNor.Views
                 // selectChannel receives the current channel and returns the one to store. The
                 // button text is then refreshed from the returned value.
                 output.Channel = ConfigProvider.DataTypes.Channel_Names_0001.selectChannel(output.Channel, false);
-                ((DataGridViewButtonCell)dataGridView1.Rows[e.RowIndex].Cells[6]).Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.Channel);
+                dataGridView1.Rows[e.RowIndex].Cells[6].Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.Channel);
             }
             if (e.ColumnIndex == 9)
             {
                 // The current and state channels pass true to selectChannel, while the main
                 // channel passes false.
                 output.CurrentChannel = ConfigProvider.DataTypes.Channel_Names_0001.selectChannel(output.CurrentChannel, true);
-                ((DataGridViewButtonCell)dataGridView1.Rows[e.RowIndex].Cells[9]).Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.CurrentChannel);
+                dataGridView1.Rows[e.RowIndex].Cells[9].Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.CurrentChannel);
             }
             if (e.ColumnIndex == 10)
             {
                 output.StateChannel = ConfigProvider.DataTypes.Channel_Names_0001.selectChannel(output.StateChannel, true);
-                ((DataGridViewButtonCell)dataGridView1.Rows[e.RowIndex].Cells[10]).Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.StateChannel);
+                dataGridView1.Rows[e.RowIndex].Cells[10].Value = ConfigProvider.DataTypes.Channel_Names_0001.getChannelName(output.StateChannel);
             }
 
             // The grid is rebuilt from the config after every click, so read-only and greyed cells
