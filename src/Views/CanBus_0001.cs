@@ -288,7 +288,6 @@ namespace EvriNor.Views
             }
             // The group is the part of "Group.Name" before the dot.
             bus.ExportFrames(frame.NameSpace.Split('.')[0]);
-            refreshFrames();
         }
 
         protected override void Dispose(bool disposing)

@@ -184,8 +184,6 @@ namespace EvriNor.Views
         private void button2_Click(object? sender, EventArgs e)
         {
             selectedMap.ExportMap();
-            showMap(Array.IndexOf(Program.activeConfig.Data.Map_2D_0001, selectedMap));
-            refreshPoints();
         }
 
         protected override void Dispose(bool disposing)
